@@ -1,0 +1,8 @@
+using Jalvorio.Net.Interfaces.Enums;
+
+namespace Jalvorio.Net.Interfaces.Configuration;
+
+public interface IDataStorageConfiguration
+{
+    InternalDataStorage Mode { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Jalvorio.Net.Interfaces.Enums;
+
+public enum RepeatInfo
+{
+    Nothing,
+    OutStanding,
+    SincePointInTime
+}

@@ -1,0 +1,9 @@
+namespace Jalvorio.Net.Interfaces.Enums;
+
+public enum Role
+{ 
+  AlwaysActive,
+  Backup,
+  MobilePassive,
+  Unknown
+}

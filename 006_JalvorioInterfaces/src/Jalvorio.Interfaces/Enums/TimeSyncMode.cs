@@ -1,0 +1,9 @@
+namespace Jalvorio.Net.Interfaces.Enums;
+
+public enum TimeSyncMode
+{ 
+  Off,
+  SyncToClients,
+  SyncFromClient,
+  SyncFromToClients
+}

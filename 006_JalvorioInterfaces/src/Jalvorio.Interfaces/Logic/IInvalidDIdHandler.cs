@@ -1,0 +1,6 @@
+namespace Jalvorio.Net.Interfaces.Logic;
+
+public interface IInvalidDIdHandler
+{
+  bool IsInvalidForLogin(string DId);
+}

@@ -1,0 +1,34 @@
+using System.Collections.Concurrent;
+
+using Jalvorio.Net.Interfaces.Logic;
+
+namespace Jalvorio.Net.InputQueue;
+
+public class InputQueue2<T> : IInputQueue<T>
+{
+    private readonly BlockingCollection<T> m_BlockingCollection = [];
+
+    #region IInputQueue<T> Members
+
+    public int Count => m_BlockingCollection.IsAddingCompleted ? 0 : m_BlockingCollection.Count;
+
+    public void CloseQueue()
+    {
+        m_BlockingCollection.CompleteAdding();
+    }
+
+    public T? Dequeue()
+    {
+        return m_BlockingCollection.IsAddingCompleted ? default : m_BlockingCollection.Take();
+    }
+
+    public void Enqueue(T data)
+    {
+        if (!m_BlockingCollection.IsAddingCompleted)
+        {
+            m_BlockingCollection.Add(data);
+        }
+    }
+
+    #endregion IInputQueue<T> Members
+}

@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace Jalvorio.Net.Service.Model
+{
+    public class M2mLocationTrigger
+    {
+        public M2mLocationTrigger()
+        {
+            Location            = new Location();
+            Location.Wpt        = new Wpt { Lat = 0, Lon = 0 };
+            Triggers            = new List<Trigger>();
+        }
+        
+        [JsonProperty("location")]      public Location         Location        { get; set; }
+        [JsonProperty("triggers")]      public List<Trigger>    Triggers        { get; set; }
+        
+        public static M2mLocationTrigger FromJson(string json) => JsonConvert.DeserializeObject<M2mLocationTrigger>(json, Converter.Settings);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Jalvorio.Dictionaries
+{
+    internal partial class ProcessListDic
+    {
+    }
+}
