@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 using Jalvorio.Net.Interfaces.Collections;
 using System.Collections.ObjectModel;
 using Jalvorio.Net.Interfaces.Database;
-using Jalvorio.Net.Interfaces.EventHandler;
+using Jalvorio.Net.Interfaces.Eventhandler;
 using Jalvorio.Net.Interfaces.Enums;
 
 namespace Jalvorio.Net.DomainCollections;

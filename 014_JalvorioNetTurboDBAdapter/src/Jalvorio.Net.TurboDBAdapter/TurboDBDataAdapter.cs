@@ -7,6 +7,7 @@ using Dataweb.TurboDBManaged;
 using Jalvorio.Net.Infrastructure;
 using Jalvorio.Net.Interfaces;
 using Jalvorio.Net.Interfaces.Adapter;
+using IDbDataAdapter = Jalvorio.Net.Interfaces.Adapter.IDbDataAdapter;
 using Jalvorio.Net.Interfaces.Constants;
 using Jalvorio.Net.Interfaces.Database;
 using Jalvorio.Net.Interfaces.Domain;

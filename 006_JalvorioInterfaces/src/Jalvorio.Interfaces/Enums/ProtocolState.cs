@@ -7,5 +7,17 @@ public enum EngineState
   Locked,
   Connected,
   Disconnected,
-  Ready
+  Ready,
+  ExpectingHeader,
+  ExpectingLogin,
+  ReferenceData,
+  ExpectingData,
+  Message,
+  ExpectingBlobHeader,
+  ExpectingBlob,
+
+  Error = Failed,
+  // raw bytes are read while a blob part is expected (010, 017)
+  Blob = ExpectingBlob,
+  eData = ExpectingBlob
 }

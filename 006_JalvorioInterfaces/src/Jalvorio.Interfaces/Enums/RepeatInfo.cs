@@ -4,5 +4,12 @@ public enum RepeatInfo
 {
     Nothing,
     OutStanding,
-    SincePointInTime
+    SincePointInTime,
+
+    // ReadyLogic.SetState: skip all kept data, continue with the outstanding, restart since a time
+    No = Nothing,
+    AllFlagged = Nothing,
+    JustDelivered = OutStanding,
+    SingleData = OutStanding,
+    SinceCorruptedData = SincePointInTime
 }

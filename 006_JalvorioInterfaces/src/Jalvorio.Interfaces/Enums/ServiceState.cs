@@ -8,5 +8,31 @@ public enum ServiceState
     Offline,
     OnRegain,
     Online,
-    Queued
+    Queued,
+
+    // connected, login not handled yet, or closed with its logout pending (017)
+    NormalLife,
+    ShuttingDown,
+    Error,
+
+    // not connected: initial state, never logged in (017), logged out
+    Undefined = Offline,
+    Inactive = Offline,
+    Disconnected = Offline,
+
+    // data may be kept for the service: ReadyLogic fetches it on the next Ready ("on regain, data buffered")
+    Connected = OnRegain,
+    onlinewithdata = OnRegain,
+    offlinewithdata = OnRegain,
+    InProcess = OnRegain,
+
+    // nothing kept: new data is sent directly when the service is ready
+    Waiting = Online,
+    LoggedIn = Online,
+    onlinewithoutdata = Online,
+    WaitingForInput = Online,
+    ConnectionEstablished = Online,
+
+    LoggingIn = NormalLife,
+    Processing = NormalLife
 }

@@ -5,5 +5,9 @@ public enum TimeSyncMode
   Off,
   SyncToClients,
   SyncFromClient,
-  SyncFromToClients
+  SyncFromToClients,
+
+  // SimpleRuntimeSettings' defaults: clock kept by NTP, or taken from the network
+  Ntp = SyncToClients,
+  Network = SyncFromToClients
 }

@@ -2,7 +2,7 @@ using Jalvorio.Net.Interfaces.Collections;
 using Jalvorio.Net.Interfaces.Configuration;
 using Jalvorio.Net.Interfaces.Database;
 using Jalvorio.Net.Interfaces.Domain;
-using Jalvorio.Net.Interfaces.EventHandler;
+using Jalvorio.Net.Interfaces.Eventhandler;
 using Jalvorio.Net.Interfaces.Logic;
 using Jalvorio.Net.Interfaces.Platform;
 using Jalvorio.Net.Interfaces.WebUI;

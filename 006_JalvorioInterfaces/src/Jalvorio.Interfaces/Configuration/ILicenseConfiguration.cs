@@ -1,0 +1,5 @@
+namespace Jalvorio.Net.Interfaces.Configuration;
+
+public interface ILicenseConfiguration
+{
+}

@@ -1,0 +1,7 @@
+using Jalvorio.Net.Interfaces.Logic;
+
+namespace Jalvorio.Net.Interfaces.Configuration;
+
+public interface IRuntimeInfo : IInvalidDIdHandler
+{
+}

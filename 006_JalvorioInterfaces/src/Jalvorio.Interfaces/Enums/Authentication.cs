@@ -1,0 +1,13 @@
+namespace Jalvorio.Net.Interfaces.Enums;
+
+/// <summary>
+/// Which login the web UI requires.
+/// </summary>
+public enum Authentication
+{
+    Off,
+    UserLoginRequired,
+    AdminLoginRequired,
+
+    RequireNone = Off
+}

@@ -1,0 +1,13 @@
+namespace Jalvorio.Net.Interfaces.Enums;
+
+/// <summary>
+/// The sequence char of a blob part; no file fixes the chars.
+/// </summary>
+public enum BlobSequence
+{
+    More = 'M',
+    Last = 'L',
+
+    // ends the assembly in 017
+    End = Last
+}
