@@ -60,7 +60,7 @@ namespace Jalvorio.Net.DomainObjects
             return new MilanixMessage();
         }
 
-        public IMilanixMessage GetMessage(int messageNumber, MessageSeverity severity, string param)
+        public IMilanixMessage GetMessage(int messageNumber, MessageSeverity severity, string param = "")
         {
             IMilanixMessage result = new MilanixMessage();
             if (messageNumber > 0)
