@@ -10,7 +10,7 @@ namespace Jalvorio.Net.SimpleConfig;
 /// <summary>
 /// A simple implementation of runtime settings that can be serialized to/from JSON.
 /// </summary>
-public class SimpleRuntimeSettings : IRuntimeSettings
+public class SimpleRuntimeSettings : IRuntimeSettings, IAgingConfiguration
 {
   private string m_Language = string.Empty;
 

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using NLog;
 using Jalvorio.Net.Interfaces.Enums;
@@ -27,6 +28,7 @@ namespace Jalvorio.Net.Platform
         public PlatformType Platform { get; }
         public int MajorVersion { get; }
         public bool UserMode { get; }
+        public string EmptyDataBasePath => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "db" + Path.DirectorySeparatorChar;
 
         public string GetRunTimeInfo()
         {
@@ -54,10 +56,10 @@ namespace Jalvorio.Net.Platform
             return false;
         }
 
-        public LoginResult AuthenticateUser(string user, string password, out IntPtr token, string otc)
+        public Task<LoginResult> AuthenticateUserAsync(string user, string password, string otc, out IntPtr token)
         {
             token = IntPtr.Zero;
-            return m_UserManager.ValidateUser(user, password) ? LoginResult.Success : LoginResult.InvalidUserOrPassword;
+            return Task.FromResult(m_UserManager.ValidateUser(user, password) ? LoginResult.Success : LoginResult.InvalidUserOrPassword);
         }
 
         public bool IsAdminUser(string user, IntPtr token)

@@ -1,0 +1,99 @@
+namespace Jalvorio.Net.Tests.Config;
+
+using Jalvorio.Net.Interfaces.Enums;
+using Jalvorio.Net.Interfaces.Platform;
+using Jalvorio.Net.SimpleConfig;
+using Xunit;
+
+public sealed class SimpleConfigurationTests : IDisposable
+{
+    private readonly TempPlatform m_Platform = new();
+
+    public void Dispose() => Directory.Delete(m_Platform.AppDir, true);
+
+    [Fact]
+    public async Task SavedSettingsLoadAgain()
+    {
+        var config = new SimpleConfiguration(m_Platform);
+        Change(config, Role.MobilePassive, "de");
+        ((SimpleLicenseConfiguration)config.GetLicenseConfiguration()).ComputerKey = "PC-42";
+        await config.SaveAsync();
+
+        var loaded = new SimpleConfiguration(m_Platform);
+        var runtime = loaded.GetRuntimeConfiguration();
+        Assert.Equal(Role.MobilePassive, runtime.Role);
+        Assert.Equal("de", runtime.Language);
+        Assert.Equal(TimeSpan.FromDays(7), loaded.GetAgingConfiguration().DataAging);
+        Assert.Equal(InternalDataStorage.Classic, loaded.GetDataStorageConfiguration().Mode);
+        Assert.Equal(TimeSyncMode.Off, loaded.GetTimesyncConfiguration().SyncMode);
+        Assert.Equal("52.1;8.6;500", loaded.GetM2MConfiguration().LocationTriggerData);
+        Assert.Equal(866, runtime.NonUnicodeEncoding);
+        Assert.Equal("PC-42", ((SimpleLicenseConfiguration)loaded.GetLicenseConfiguration()).ComputerKey);
+    }
+
+    [Fact]
+    public async Task ResetRestoresAndSavesTheDefaults()
+    {
+        var config = new SimpleConfiguration(m_Platform);
+        Change(config, Role.MobilePassive, "de");
+        config.Save();
+        await config.ResetAsync();
+
+        var defaults = new SimpleRuntimeSettings();
+        foreach (var runtime in new[] { config.GetRuntimeConfiguration(), new SimpleConfiguration(m_Platform).GetRuntimeConfiguration() })
+        {
+            Assert.Equal(defaults.Role, runtime.Role);
+            Assert.Equal(defaults.DataAging, runtime.DataAging);
+            Assert.Equal(defaults.DataStorage, runtime.DataStorage);
+            Assert.Equal(defaults.SyncMode, runtime.SyncMode);
+            Assert.Equal(defaults.NonUnicodeEncoding, runtime.NonUnicodeEncoding);
+        }
+    }
+
+    [Fact]
+    public async Task DamagedFileFallsBackToTheBackup()
+    {
+        var config = new SimpleConfiguration(m_Platform);
+        Change(config, Role.MobilePassive, "de");
+        await config.SaveAsync();
+        Change(config, Role.Backup, "en");
+        await config.SaveAsync(); // the first save becomes settings.json.bak
+
+        File.WriteAllText(Path.Combine(m_Platform.AppDir, SimpleConfiguration.SettingsFileName), "{ \"Runtime\": { \"Role\": ");
+
+        var runtime = new SimpleConfiguration(m_Platform).GetRuntimeConfiguration();
+        Assert.Equal(Role.MobilePassive, runtime.Role);
+        Assert.Equal("de", runtime.Language);
+    }
+
+    private static void Change(SimpleConfiguration config, Role role, string language)
+    {
+        var runtime = config.GetRuntimeConfiguration();
+        runtime.Role = role;
+        runtime.Language = language;
+        runtime.NonUnicodeEncoding = 866;
+        config.GetAgingConfiguration().DataAging = TimeSpan.FromDays(7);
+        config.GetDataStorageConfiguration().Mode = InternalDataStorage.Classic;
+        config.GetTimesyncConfiguration().SyncMode = TimeSyncMode.Off;
+        config.GetM2MConfiguration().LocationTriggerData = "52.1;8.6;500";
+    }
+
+    // Only AppDir is read by SimpleConfiguration's load and save.
+    private sealed class TempPlatform : ISystemPlatform
+    {
+        public string AppDir { get; } = Directory.CreateTempSubdirectory("jvcfg").FullName;
+        public string DatabaseDir => throw new NotSupportedException();
+        public string EmptyDataBasePath => throw new NotSupportedException();
+        public string LogDir => throw new NotSupportedException();
+        public int MajorVersion => throw new NotSupportedException();
+        public PlatformType Platform => PlatformType.Linux;
+        public bool UserMode => true;
+        public Task<LoginResult> AuthenticateUserAsync(string user, string password, string oneTimeCode, out nint token) => throw new NotSupportedException();
+        public void FreeUserToken(nint token) => throw new NotSupportedException();
+        public string GetFriendlyOsName() => throw new NotSupportedException();
+        public string GetNameFromIp(string ip) => throw new NotSupportedException();
+        public string GetRunTimeInfo() => throw new NotSupportedException();
+        public bool IsAdminUser(string user, nint token) => throw new NotSupportedException();
+        public bool SetDate(DateTime date) => throw new NotSupportedException();
+    }
+}
