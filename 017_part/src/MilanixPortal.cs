@@ -176,7 +176,7 @@ public class MilanixPortal : IMilanixPortal
         {
             s_Logger.Info("{ctx} {nameof}: Expected a blob, but got other data {trace}, header-ID {id}", context,
                 nameof(BlobReceiveIsInterrupted), asaObject.TraceKey, asaObject.Header.Id);
-            if (asaObject is IMilanixData { DataType: not DataType.Blob })
+            if (asaObject is IMilanixData { DataType: DataType.Blob })
             {
                 s_Logger.Warn("{ctx} {nameof}:Blob aborted, start of new blob transmission detected", context,
                     nameof(BlobReceiveIsInterrupted));
@@ -248,7 +248,7 @@ public class MilanixPortal : IMilanixPortal
     {
         s_Logger.Trace($"{context} CloseContext start");
 
-        var wasActive = context.State != ServiceState.Inactive;
+        var wasActive = context.State is not (ServiceState.Inactive or ServiceState.NormalLife);
         if (context.Socket != null)
         {
             CloseSocket(context);
@@ -875,7 +875,7 @@ public class MilanixPortal : IMilanixPortal
     {
         // Blob transmission starts?, save the informations in the context and start the assembler
         IMilanixData? dataObject = asaObject as IMilanixData;
-        if (dataObject is { DataType: not DataType.Blob })
+        if (dataObject is { DataType: DataType.Blob })
         {
             context.ReceivedBlob = dataObject;
             context.ReceiveBlobStream = new MemoryStream();

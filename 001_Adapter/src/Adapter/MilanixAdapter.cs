@@ -136,7 +136,7 @@ namespace Jalvorio.Net.MilanixAdapter
             {
                 if (context.SendBuffer != null)
                 {
-                    if (context.Encoding.GetChars(context.SendBuffer, 0, 1)[0] != 'E')
+                    if (context.Encoding.GetChars(context.SendBuffer, 0, 2)[0] != 'E')
                     {
                         context.CanReceive = (context.Type == ServiceType.Controller);
                     }

@@ -487,7 +487,7 @@ public class BroadcastLogic : IBroadcastLogic
                 }
                 else
                 {
-                    AddOtherJalvorio(true, string.Empty, Role.Mobile_Off, ip, version, isProxy, proxyIp);
+                    AddOtherJalvorio(true, string.Empty, role, ip, version, isProxy, proxyIp);
                 }
             }
 

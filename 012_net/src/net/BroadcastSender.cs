@@ -41,7 +41,7 @@ namespace Jalvorio.Net.Broadcast
                 s_Logger.Info("BroadcastSender ctor: MyGuid=" + m_MyGuid);
                 m_Request = UpdateRequest();
 
-                m_BroadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, 23232);
+                m_BroadcastEndPoint = network.NetworkBroadcastEndpoints[0];
                 m_LoopbackEndPoint = new IPEndPoint(IPAddress.Loopback, 23232);
             }
 

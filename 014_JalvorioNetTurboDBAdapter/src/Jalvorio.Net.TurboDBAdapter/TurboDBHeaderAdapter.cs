@@ -47,6 +47,7 @@ namespace Jalvorio.Net.TurboDBAdapter
             string condition = string.Empty;
             if (serviceType == QueryService.TargetedRequest) condition = "(DId = :DId) AND";
             if (serviceType == QueryService.Polling) condition = "(TypeId = '00000') AND";
+            if (serviceType == QueryService.Responsible) condition = "(TypeId like 'M2M%%') AND ";
 
             using (TurboDBConnection connection = new TurboDBConnection(m_DatabaseAdapter.ConnectionString))
             {

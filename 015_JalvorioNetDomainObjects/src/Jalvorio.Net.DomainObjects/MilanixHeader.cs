@@ -87,7 +87,7 @@ namespace Jalvorio.Net.DomainObjects
             get => m_Version;
             set
             {
-                if (value.Length == 5 && ValidVersions.Contains(value))
+                if (value.Length == 5 && ValidVersions.Split(';').Contains(value))
                 {
                     m_Version = value;
                     return;

@@ -13,7 +13,7 @@ using NLog;
 
 namespace Jalvorio.Net.DataHandler
 {
-    public class ReadyLogic
+    public class ReadyLogic : IDataHandler
     {
         private readonly DatabaseLogic m_DbOperations;
         private readonly ILogger       m_Logger = LogManager.GetCurrentClassLogger();
@@ -25,6 +25,16 @@ namespace Jalvorio.Net.DataHandler
             m_Engine         = engine;
             m_Infrastructure = infrastructure;
             m_DbOperations   = new DatabaseLogic(engine.DatabaseAdapter.GetDatabaseAdapterFactory(), infrastructure);
+        }
+
+        public bool CanHandle(IMilanixBase data)
+        {
+            return data is IMilanixReady;
+        }
+
+        public bool Handle(IMilanixBase data, IContextCollection contexts)
+        {
+            return Process(data);
         }
 
         public bool Process(IMilanixBase baseData)
@@ -138,7 +148,7 @@ namespace Jalvorio.Net.DataHandler
             {
                 case RepeatInfo.AllFlagged:
                     baseData.Context.State             = ServiceState.Waiting;
-                    baseData.Context.IdOfLastRecordSent = m_Engine.GetCurrentId() + 1;
+                    baseData.Context.IdOfLastRecordSent = m_Engine.GetCurrentId();
                     break;
                 case RepeatInfo.JustDelivered:
                     if (baseData is IMilanixLogin)

@@ -71,7 +71,7 @@ public IEnumerable<IDataHandler> GetAllHandlers ()
 		new HandleConfigQuery (this, m_Infrastructure),
 		new HandleLogin (this, m_Infrastructure),
 		new HandleMessage (this, m_Infrastructure),
-		new HandleReady (this, m_Infrastructure),
+		new ReadyLogic (this, m_Infrastructure),
 		new HandleSend (this, m_Infrastructure),
 		new NullHandler ()
 	};
@@ -104,7 +104,7 @@ public int GetNextId ()
 
 public IDataHandler GetReadyHandler ()
 {
-	return new HandleReady (this, m_Infrastructure);
+	return new ReadyLogic (this, m_Infrastructure);
 }
 
 public IDataHandler GetSendDataHandler ()

@@ -11,6 +11,11 @@ internal class ServiceContext : ServiceTransferObject, IServiceContext
 {
     private Socket? m_Socket;
 
+    static ServiceContext()
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    }
+
     public ServiceContext(ServiceType type)
         : base()
     {

@@ -34,5 +34,5 @@ public interface IServiceTransferObject
 
     DateTime TimeOfLastRecordSent { get; set; }
 
-    string Version { get; }
+    string Version { get; set; }
 }

@@ -14,6 +14,8 @@ public class ProtocolEngineReference : IProtocolEngine
 	private Encoding m_Encoding;
 	private readonly Logger m_Logger = LogManager.GetCurrentClassLogger();
 
+	static ProtocolEngineReference() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
 	/// <inheritdoc />
 	public ProtocolEngineReference(IMilanixDomainFactory factory, IRuntimeSettings settings)
 	{

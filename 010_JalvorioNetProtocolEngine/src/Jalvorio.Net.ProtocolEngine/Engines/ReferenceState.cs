@@ -134,6 +134,7 @@ public class ReferenceState : ProtocolStateBase, IProtocolState
 				case DataType.Cleartext:
 				case DataType.ZLib:
 				case DataType.B64V2:
+				case DataType.Blob:
 					m_Data.DataType = dataType;
 					break;
 				default:

@@ -1,0 +1,133 @@
+namespace Jalvorio.Net.Tests.Broadcast;
+
+using System.Net;
+using System.Net.Sockets;
+using Jalvorio.Net.Broadcast.Logic;
+using Jalvorio.Net.DomainCollections;
+using Jalvorio.Net.DomainObjects;
+using Jalvorio.Net.Interfaces.Adapter;
+using Jalvorio.Net.Interfaces.Configuration;
+using Jalvorio.Net.Interfaces.Domain;
+using Jalvorio.Net.Interfaces.Enums;
+using Jalvorio.Net.Interfaces.Eventhandler;
+using Jalvorio.Net.Interfaces.Platform;
+using Jalvorio.Net.SimpleConfig;
+using Xunit;
+
+// BroadcastLogic with the real domain factory, instance list, settings and network info, unlicensed as the program runs.
+// The other host is a documentation address (TEST-NET-3) that is never contacted: the adapter below only records answers.
+public class BroadcastLogicTests
+{
+    internal const string OtherHost = "203.0.113.9";
+
+    [Theory]
+    [InlineData("+Stationary", Role.NotAssigned)]
+    [InlineData("+Mobile_Passive", Role.Mobile_Off)]
+    public void AnswerFromAnotherHostListsThatInstanceWithRoleAndVersion(string role, Role expected)
+    {
+        var setup = new LogicSetup();
+
+        setup.Receive($"AWN-JALVORIO V 3.1.4.1 {role}", OtherHost);
+
+        IJalvorioInternalData other = Assert.Single(setup.Others);
+        Assert.Equal((OtherHost, expected, "3.1.4.1", true), (other.IPAddresses, other.Role, other.Version, other.IsActive));
+    }
+
+    [Fact]
+    public async Task UnlicensedActiveInstanceAnswersOnlyItsOwnHostAndTurnsPassiveBesideAnActiveOne()
+    {
+        var setup = new LogicSetup();
+        await LogicSetup.Until(() => !setup.Logic.BePassive, 30); // alone it turns active after two request cycles
+
+        setup.Receive("AWN-REQUEST from Jalvorio.Net 5a0c7f3e-8d1b-4c2a-9e6f-1b2c3d4e5f60 3.1.4.1 >1<", OtherHost);
+        Assert.Empty(setup.Adapter.Answers);
+        Assert.False(Assert.Single(setup.Others).IsActive);
+        Assert.False(setup.Logic.BePassive);
+
+        setup.Receive("AWN-REQUEST from BroadcastClient", "127.0.0.1");
+        (string response, IPEndPoint to) = Assert.Single(setup.Adapter.Answers);
+        Assert.Matches(@"^AWN-JALVORIO V \S+ \+Stationary$", response);
+        Assert.Equal(IPAddress.Loopback, to.Address);
+
+        setup.Receive("AWN-JALVORIO V 3.1.4.1 +Mobile_Passive", OtherHost);
+        Assert.True(setup.Logic.BePassive);
+    }
+}
+
+public class BroadcastLogicTimeoutTests
+{
+    [Fact]
+    public async Task OtherInstanceIsDroppedAfterTheTimeout()
+    {
+        var setup = new LogicSetup();
+        setup.Receive("AWN-JALVORIO V 3.1.4.1 +Mobile_Passive", BroadcastLogicTests.OtherHost);
+
+        await Task.Delay(16000); // three clean-ups have run
+        Assert.Single(setup.Others);
+        await LogicSetup.Until(() => !setup.Others.Any(), 40);
+    }
+}
+
+internal sealed class LogicSetup
+{
+    private readonly JalvorioDataCollection m_Collection = new();
+    private readonly Socket m_Receiver = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+
+    internal LogicSetup()
+    {
+        var factory = new MilanixDomainFactory();
+        m_Collection.Add(factory.GetJalvorioInternalData(string.Empty, null, "this host", true));
+        Logic = new BroadcastLogic(factory, Adapter, new NoPlatform(), new Unlicensed(), new NetworkInfo.NetworkInfo(),
+                                   m_Collection, new SimpleRuntimeSettings()) { Enabled = true };
+    }
+
+    internal RecordingAdapter Adapter { get; } = new();
+    internal BroadcastLogic Logic { get; }
+    internal IEnumerable<IJalvorioInternalData> Others => m_Collection.Collection.Where(n => !n.OurInstance);
+
+    internal void Receive(string text, string from) =>
+        Logic.DataReceived(m_Receiver, new ReceiveEventArgs(text, new IPEndPoint(IPAddress.Parse(from), 23232), new IPEndPoint(IPAddress.Any, 23232)));
+
+    internal static async Task Until(Func<bool> condition, int seconds)
+    {
+        for (DateTime end = DateTime.Now.AddSeconds(seconds); !condition() && DateTime.Now < end;)
+        {
+            await Task.Delay(200);
+        }
+        Assert.True(condition());
+    }
+
+    internal sealed class RecordingAdapter : IBroadcastAdapter
+    {
+        internal List<(string Response, IPEndPoint To)> Answers { get; } = [];
+        public event EventHandler<ReceiveEventArgs> DataReceived { add { } remove { } }
+        public bool Enabled { get; set; }
+        public void SendBroadcastRequest() { }
+        public void SendUnicastResponse(string response, IPEndPoint ep, Socket s) => Answers.Add((response, ep));
+    }
+
+    private sealed class Unlicensed : ILicenseInformation
+    {
+        public bool IsLicensed => false;
+        public bool IsLiveStream => false;
+    }
+
+    // BroadcastLogic asks the platform only for host names (GetNameFromIp) and falls back to the address when it throws
+    private sealed class NoPlatform : ISystemPlatform
+    {
+        public string AppDir => throw new NotSupportedException();
+        public string DatabaseDir => throw new NotSupportedException();
+        public string EmptyDataBasePath => throw new NotSupportedException();
+        public string LogDir => throw new NotSupportedException();
+        public int MajorVersion => throw new NotSupportedException();
+        public PlatformType Platform => throw new NotSupportedException();
+        public bool UserMode => throw new NotSupportedException();
+        public Task<LoginResult> AuthenticateUserAsync(string user, string password, string oneTimeCode, out nint token) => throw new NotSupportedException();
+        public void FreeUserToken(nint token) => throw new NotSupportedException();
+        public string GetFriendlyOsName() => throw new NotSupportedException();
+        public string GetNameFromIp(string ip) => throw new NotSupportedException();
+        public string GetRunTimeInfo() => throw new NotSupportedException();
+        public bool IsAdminUser(string user, nint token) => throw new NotSupportedException();
+        public bool SetDate(DateTime date) => throw new NotSupportedException();
+    }
+}

@@ -1,0 +1,96 @@
+namespace Jalvorio.Net.Tests.Protocol;
+
+using System.Net;
+using System.Net.Sockets;
+using Jalvorio.Net.DomainObjects;
+using Jalvorio.Net.Interfaces.Database;
+using Jalvorio.Net.Interfaces.Domain;
+using Jalvorio.Net.Interfaces.Enums;
+using Jalvorio.Net.Interfaces.Logic;
+using Xunit;
+using static ProtocolEngineTests;
+using static SerializerTests;
+
+// The adapter sends over a connected socket pair on 127.0.0.1; the peer reads with its own engine.
+public sealed class MilanixAdapterTests : IDisposable
+{
+    private readonly Socket m_Peer = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
+    private readonly Socket m_Server;
+    private readonly MilanixAdapter.MilanixAdapter m_Adapter = new(new Serializer.Serializer());
+    private readonly IProtocolEngine m_PeerEngine = Engine();
+
+    public MilanixAdapterTests()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        m_Peer.Connect((IPEndPoint)listener.LocalEndpoint);
+        m_Server = listener.AcceptSocket();
+        listener.Stop();
+    }
+
+    public void Dispose()
+    {
+        m_Peer.Dispose();
+        m_Server.Dispose();
+    }
+
+    private IServiceContext Connected(int codePage)
+    {
+        var context = Context(codePage);
+        context.Socket = m_Server;
+        context.CanReceive = true; // the peer is ready
+        return context;
+    }
+
+    private IMilanixBase? Receive(IServiceContext context)
+    {
+        var buffer = new byte[4096];
+        m_PeerEngine.Reset();
+        var decoded = Read(m_PeerEngine, buffer, (offset, count) =>
+        {
+            for (var got = 0; got < count;)
+                got += m_Peer.Receive(buffer, offset + got, count - got, SocketFlags.None) is > 0 and var n ? n : throw new IOException("closed");
+        });
+        Assert.True(SpinWait.SpinUntil(() => context.SendBuffer == null, 5000)); // EndSend has run
+        return decoded;
+    }
+
+    private bool PeerGetsNothing() => !m_Peer.Poll(300_000, SelectMode.SelectRead);
+
+    [Theory, InlineData(1252), InlineData(1200)]
+    public void AfterADataTelegramTheNextIsHeldUntilThePeerIsReady(int codePage)
+    {
+        var context = Connected(codePage);
+        context.SendQueue.Enqueue(Dto("first"));
+        context.SendQueue.Enqueue(Dto("second"));
+
+        m_Adapter.Send(context);
+        Assert.Equal("first", (Receive(context) as IMilanixData)?.Data);
+        Assert.False(context.CanReceive);
+
+        m_Adapter.Send(context);
+        Assert.True(PeerGetsNothing());
+        Assert.NotNull(context.SendBuffer);
+
+        context.CanReceive = true; // as ReadyLogic does on the peer's Ready
+        m_Adapter.Send(context);
+        Assert.Equal("second", (Receive(context) as IMilanixData)?.Data);
+        Assert.Empty(context.SendQueue);
+    }
+
+    [Theory, InlineData(1252), InlineData(1200)]
+    public void AfterAMessageTheNextTelegramGoesOutWithoutReady(int codePage)
+    {
+        var context = Connected(codePage);
+        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
+        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+
+        m_Adapter.Send(context, message);
+        Assert.Equal(7, (Receive(context) as IMilanixMessage)?.Number);
+        Assert.True(context.CanReceive);
+
+        context.SendQueue.Enqueue(Dto("after the message"));
+        m_Adapter.Send(context);
+        Assert.Equal("after the message", (Receive(context) as IMilanixData)?.Data);
+    }
+}
