@@ -41,6 +41,8 @@ using Jalvorio.Net.InputQueue;
 using Jalvorio.Net.Service.Interfaces;
 using Jalvorio.Net.Service.Infrastructure;
 using Jalvorio.Net.Service.SignalR;
+using Microsoft.JSInterop;
+using MvvmGen.Events;
 
 namespace Jalvorio.Net.Service;
 
@@ -78,6 +80,10 @@ public class Startup
             endpoints.MapHub<JalvorioHub>("/jalvorioHub");
             endpoints.MapControllers();
         });
+
+        var core = app.ApplicationServices.GetRequiredService<JalvorioCore>();
+        core.Start();
+        app.ApplicationServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(core.Stop);
     }
 
     // This method gets called by the runtime. Use this method to add services to the container.
@@ -123,6 +129,8 @@ public class Startup
         }
         
         services.AddSingleton<IConfigurationAdapter, SimpleConfiguration>();
+        services.AddSingleton<IRuntimeSettings>(sp => sp.GetRequiredService<IConfigurationAdapter>().GetRuntimeConfiguration());
+        services.AddSingleton<ILicenseConfiguration>(sp => sp.GetRequiredService<IConfigurationAdapter>().GetLicenseConfiguration());
         services.AddSingleton<ITransferFactory, TransferFactory>();
         services.AddSingleton<IMilanixAdapter, MilanixAdapter.MilanixAdapter>();
         services.AddSingleton<IProtocolEngineFactory, ProtocolEngineFactory>();
@@ -133,7 +141,7 @@ public class Startup
         services.AddSingleton<IContextCollection, ServiceContextCollection>();
 
         // Service infrastructure
-        services.AddSingleton<IJalvorioInfo, JalvorioInfo>();
+        services.AddSingleton<IJalvorioInfo, JalvorioInfoModel>();
         services.AddSingleton<IMilanixAdapter, MilanixAdapter.MilanixAdapter>();
         services.AddSingleton<IJalvorioDataCollection, JalvorioDataCollection>();
         services.AddSingleton<IProtocolEngineFactory, ProtocolEngineFactory>();
@@ -143,7 +151,8 @@ public class Startup
         services.AddSingleton<IInvalidDIdHandler>(sp => sp.GetRequiredService<IRuntimeInfo>());
         services.AddSingleton<IServiceInfrastructure, ServiceInfrastructure>();
         services.AddSingleton<IInfrastructure>(sp => sp.GetRequiredService<IServiceInfrastructure>());
-        services.AddTransient<IInputQueue<IMilanixBase>, InputQueue2<IMilanixBase>>();
+        services.AddSingleton<IInputQueue<IMilanixBase>, InputQueue2<IMilanixBase>>();
+        services.AddSingleton<IReadyQueue<IMilanixBase>, InputQueue2<IMilanixBase>>();
         services.AddSingleton<IDatabaseAdapter, TurboDBAdapter.TurboDBAdapter>();
         services.AddSingleton<IBroadcastAdapter, BroadcastSender>();
         services.AddSingleton<IDataEngine, DataEngine>();
@@ -155,6 +164,11 @@ public class Startup
         services.AddSingleton<IServiceInfrastructure, ServiceInfrastructure>();
         services.AddSingleton<IHttpContextAccessor, HttpContextAccessor>();
         services.AddSingleton<CommonLocalizationService>();
+        services.AddSingleton<IEventAggregator, EventAggregator>();
+        services.AddSingleton<UtilisationMonitor>();
+        services.AddSingleton<IUtilisationMonitor>(sp => sp.GetRequiredService<UtilisationMonitor>());
+        services.AddHostedService(sp => sp.GetRequiredService<UtilisationMonitor>());
+        services.AddScoped<IGeolocationService, GeolocationService>();
         
         
         services.AddSingleton<JalvorioCore>();

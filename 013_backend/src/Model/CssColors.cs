@@ -18,4 +18,5 @@ public static class CssColors
     public static string BaseDark = "rz-color-base-700";
     public static string AsaDarkBlue = $"asa-dark-blue";
     public static string AsaLightBlue = $"asa-light-blue";
+    public static string WelvalixLightBlue = "welvalix-light-blue";
 }

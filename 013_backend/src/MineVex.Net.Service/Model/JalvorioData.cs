@@ -9,17 +9,17 @@ namespace Jalvorio.Net.Service.Model
     ///     The Jalvorio service data object (dto)
     /// </summary>
     /// <seealso cref="IJalvorioData" />
-    public class JalvorioData : IJalvorioData
+    public class FoundJalvorioModel : IJalvorioData
     {
-        public JalvorioData()
+        public FoundJalvorioModel()
         {
         }
 
         /// <summary>
-        ///     Initializes a new instance of the <see cref="JalvorioData" /> class.
+        ///     Initializes a new instance of the <see cref="FoundJalvorioModel" /> class.
         /// </summary>
         /// <param name="other">The other.</param>
-        public JalvorioData(IJalvorioData other)
+        public FoundJalvorioModel(IJalvorioData other)
         {
             HostName = other.HostName;
             IPAddresses = other.IPAddresses;
@@ -30,6 +30,7 @@ namespace Jalvorio.Net.Service.Model
             OurInstance = other.OurInstance;
             ProxyIPAddresses = other.ProxyIPAddresses;
             Role = other.Role;
+            Url = other.Url;
             Version = other.Version;
         }
 
@@ -178,5 +179,27 @@ namespace Jalvorio.Net.Service.Model
         /// </summary>
         /// <value>The version.</value>
         public string Version { get; set; }
+
+        /// <summary>
+        ///     Gets the address of the instance's web UI.
+        /// </summary>
+        public string Url { get; set; } = string.Empty;
+
+        /// <summary>
+        ///     Takes the values of the instance found again.
+        /// </summary>
+        public void Update(IJalvorioData update)
+        {
+            HostName = update.HostName;
+            IPAddresses = update.IPAddresses;
+            IsActive = update.IsActive;
+            IsProxy = update.IsProxy;
+            LastDetected = update.LastDetected;
+            OurInstance = update.OurInstance;
+            ProxyIPAddresses = update.ProxyIPAddresses;
+            Role = update.Role;
+            Url = update.Url;
+            Version = update.Version;
+        }
     }
 }

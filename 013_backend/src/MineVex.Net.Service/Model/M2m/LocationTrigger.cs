@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace Jalvorio.Net.Service.Model
 {
-    public class M2mLocationTrigger
+    public class M2mLocationTriggerModel
     {
-        public M2mLocationTrigger()
+        public M2mLocationTriggerModel()
         {
             Location            = new Location();
             Location.Wpt        = new Wpt { Lat = 0, Lon = 0 };
@@ -15,6 +15,6 @@ namespace Jalvorio.Net.Service.Model
         [JsonProperty("location")]      public Location         Location        { get; set; }
         [JsonProperty("triggers")]      public List<Trigger>    Triggers        { get; set; }
         
-        public static M2mLocationTrigger FromJson(string json) => JsonConvert.DeserializeObject<M2mLocationTrigger>(json, Converter.Settings);
+        public static M2mLocationTriggerModel FromJson(string json) => JsonConvert.DeserializeObject<M2mLocationTriggerModel>(json, Converter.Settings);
     }
 }

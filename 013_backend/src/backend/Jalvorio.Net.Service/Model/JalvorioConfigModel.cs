@@ -11,23 +11,45 @@ namespace Jalvorio.Net.Service.Model;
 public class JalvorioConfigModel
 {
     #region public properties
-    public Interfaces.Enums.Authentication Authentication { get; set; }
-    public List<AuthenticationValue> AuthenticationValues { get; }
-    public List<CultureValue> CultureValues { get; }
+    public global::Jalvorio.Net.Interfaces.Enums.Authentication Authentication { get; set; }
+    public List<AuthenticationValue> AuthenticationValues { get; } =
+    [
+        new(Translations.AuthenticationOff, global::Jalvorio.Net.Interfaces.Enums.Authentication.Off),
+        new(Translations.AuthenticationUser, global::Jalvorio.Net.Interfaces.Enums.Authentication.UserLoginRequired),
+        new(Translations.AuthenticationAdmin, global::Jalvorio.Net.Interfaces.Enums.Authentication.AdminLoginRequired)
+    ];
+    public List<CultureValue> CultureValues { get; } = [new(Translations.English, "en"), new(Translations.German, "de")];
     public int DataAging { get; set; }
     public bool DataStorage { get; set; }
-    public List<EncodingValue> EncodingValues { get; }
+    public List<EncodingValue> EncodingValues { get; } =
+    [
+        new("874, Thai", 874), new("932, Japanese", 932), new("936, Simplified Chinese", 936), new("949, Korean", 949),
+        new("950, Traditional Chinese", 950), new("1250, Central European", 1250), new("1251, Cyrillic", 1251),
+        new("1252, Western Europe", 1252), new("1253, Greek", 1253), new("1254, Turkish", 1254), new("1255, Hebrew", 1255),
+        new("1256, Arabic", 1256), new("1257, Baltic", 1257), new("1258, Vietnamese", 1258)
+    ];
     public string Language { get; set; } = null!;
     public LogLevel LogLevel { get; set; } = null!;
-    public List<LogLevelValue> LogLevelValues { get; }
+    public List<LogLevelValue> LogLevelValues { get; } =
+    [
+        new("Trace", LogLevel.Trace), new("Debug", LogLevel.Debug), new("Information (Default)", LogLevel.Info),
+        new("Warning", LogLevel.Warn), new("Error", LogLevel.Error)
+    ];
     public int M2MAging { get; set; }
     public int NonUnicodeEncoding { get; set; }
     public int OrderAging { get; set; }
     public Role Role { get; set; }
-    public List<RoleValue> RoleValues { get; } 
+    public List<RoleValue> RoleValues { get; } =
+        [new(Translations.MobilePassive, Role.MobilePassive), new(Translations.AlwaysActive, Role.AlwaysActive)];
     public int ServiceAging { get; set; }
-    public Interfaces.Enums.TimeSyncMode SyncMode { get; set; }
-    public List<TimeSyncModeValue> TimeSyncValues { get; }
+    public global::Jalvorio.Net.Interfaces.Enums.TimeSyncMode SyncMode { get; set; }
+    public List<TimeSyncModeValue> TimeSyncValues { get; } =
+    [
+        new(Translations.ConfigTimeSyncOff, TimeSyncMode.Off),
+        new(Translations.ConfigTimeSyncDefault, TimeSyncMode.SyncToClients),
+        new(Translations.ConfigTimeSyncOnlyJalvorio, TimeSyncMode.SyncFromClient),
+        new(Translations.ConfigTimeSyncJalvorioClients, TimeSyncMode.SyncFromToClients)
+    ];
     #endregion
     
     #region public methods

@@ -4,7 +4,6 @@ using Jalvorio.Net.Interfaces;
 using Jalvorio.Net.Interfaces.Collections;
 using Jalvorio.Net.Interfaces.Configuration;
 using Jalvorio.Net.Interfaces.Database;
-using Jalvorio.Net.Interfaces.Devices;
 using Jalvorio.Net.Interfaces.Domain;
 using Jalvorio.Net.Interfaces.Enums;
 using Jalvorio.Net.Interfaces.Infrastructure;

@@ -7,14 +7,14 @@ namespace Jalvorio.Net.Service.Model;
 public class JalvorioStateModel
 {
     private readonly IJalvorioInfo  m_Info;
-    private readonly LicenseInformationModel m_LicenseInformation;
+    private readonly LicenseInformation m_LicenseInformation;
     private readonly IUpdateCheckInfo m_UpdateCheck;
     private readonly Version m_Version;
     
     public JalvorioStateModel(
         IJalvorioInfo info,
         IUpdateCheckInfo updateCheck,
-        LicenseInformationModel licenseInformation,
+        LicenseInformation licenseInformation,
         string version)
     {
         this.m_Info = info;

@@ -139,7 +139,7 @@ public class PlatformLinux : ISystemPlatform
         string appDir;
         if (UserMode)
         {
-            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             appDir = Path.Combine(localAppData, "jalvorio");
         }
         else
