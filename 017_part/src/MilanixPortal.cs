@@ -248,7 +248,7 @@ public class MilanixPortal : IMilanixPortal
     {
         s_Logger.Trace($"{context} CloseContext start");
 
-        var wasActive = context.State is not (ServiceState.Inactive or ServiceState.NormalLife);
+        var wasActive = context.State != ServiceState.Inactive;
         if (context.Socket != null)
         {
             CloseSocket(context);
@@ -646,7 +646,7 @@ public class MilanixPortal : IMilanixPortal
                     usingContext.SendBlobBytesStillToTransmit);
                 Adapter.Send(usingContext);
             }
-            else if (receivedObject is IMilanixReady && m_InputQueue.Count > 2)
+            else if (receivedObject is IMilanixReady && m_InputQueue.Count > 2 && usingContext.State != ServiceState.NormalLife)
             {
                 // optimization to put ready signal to front of line, then the next thread can handle it fast
                 m_ReadyQueue.Enqueue(r);
@@ -1036,6 +1036,7 @@ public class MilanixPortal : IMilanixPortal
         {
             s_Logger.Trace($"{convctx} {nameof(UpdateContext)}: Changing DId from '{context.DId}' to '{asaObject.Header.DId}'");
             context.DId = asaObject.Header.DId;
+            context.SetType(context.DId.GetServiceType());
         }
 
         if (context.DLoc != asaObject.Header.DLoc)
@@ -1043,6 +1044,8 @@ public class MilanixPortal : IMilanixPortal
             s_Logger.Trace($"{convctx} {nameof(UpdateContext)}: Changing DLoc from '{context.DLoc}' to '{asaObject.Header.DLoc}'");
             context.DLoc = asaObject.Header.DLoc;
         }
+
+        context.Version = asaObject.Header.Version;
 
         if (context.State == ServiceState.Inactive)
         {

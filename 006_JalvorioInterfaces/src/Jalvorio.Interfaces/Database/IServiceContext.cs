@@ -60,4 +60,6 @@ public interface IServiceContext : IServiceTransferObject
     int TotalBytesReceived { get; set; }
 
     ServiceType Type { get; }
+
+    void SetType(ServiceType serviceType);
 }
