@@ -1,0 +1,50 @@
+namespace Jalvorio.Net.Tests.Database;
+
+using Jalvorio.Net.DataHandler;
+using Jalvorio.Net.DataTransferObjects;
+using Jalvorio.Net.DomainObjects;
+using Jalvorio.Net.Interfaces.Enums;
+using Jalvorio.Net.Interfaces.Infrastructure;
+using Jalvorio.Net.Interfaces.WebUI;
+using Jalvorio.Net.Kernel;
+using Jalvorio.Net.Platform;
+using Jalvorio.Net.SimpleConfig;
+using Jalvorio.Net.Tests.Portal;
+using Jalvorio.Net.TurboDBAdapter;
+using Xunit;
+
+public class DataEngineTests
+{
+    [Fact]
+    public void DatabaseOfTheOldNameIsTakenOverAtStart()
+    {
+        var dir = Directory.CreateTempSubdirectory("jv-engine").FullName;
+        var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        var platform = new PlatformLinux(true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
+        try
+        {
+            var transferFactory = new TransferFactory();
+            var database = new TurboDBAdapter(transferFactory, platform);
+            Directory.CreateDirectory(platform.DatabaseDir);
+            File.Copy(Path.Combine(platform.EmptyDataBasePath, database.DataBaseName), Path.Combine(platform.DatabaseDir, database.OldDataBaseName));
+            var old = new TurboDBAdapter(transferFactory, platform, database.OldDataBaseName);
+            var message = transferFactory.GetMessageTransferObject();
+            (message.Version, message.DId, message.DLoc, message.TimeStamp, message.Severity, message.Text) = ("1", "OLDDB00001", "LOC1", DateTime.Now, MessageSeverity.Message, "kept");
+            old.GetDatabaseAdapterFactory().GetMessageAdapter().Insert(message);
+
+            var infrastructure = TestDouble.Of<IInfrastructure>(("Platform", platform), ("Settings", new SimpleRuntimeSettings()),
+                ("DomainFactory", new MilanixDomainFactory()), ("TransferFactory", transferFactory), ("JalvorioInfo", TestDouble.Of<IJalvorioInfo>()));
+            _ = new DataEngine(infrastructure, new MilanixAdapter.MilanixAdapter(new Serializer.Serializer()), database, new RunTimeInfo());
+
+            var messages = (TurboDBMessageAdapter)database.GetDatabaseAdapterFactory().GetMessageAdapter();
+            Assert.Equal("kept", messages.Read(message.Id)?.Text.Trim());
+            database.CloseDatabase();
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+}
