@@ -13,6 +13,7 @@ using Jalvorio.Net.Tests.Portal;
 using Jalvorio.Net.TurboDBAdapter;
 using Xunit;
 
+[Collection(nameof(PortalFixture))]
 public class DataEngineTests
 {
     [Fact]

@@ -79,7 +79,7 @@ public sealed class PortalFixture : IDisposable
 }
 
 /// <summary>Tests that talk to the portal share its one running instance (port 23232).</summary>
-[CollectionDefinition(nameof(PortalFixture))]
+[CollectionDefinition(nameof(PortalFixture), DisableParallelization = true)] // it sets XDG_DATA_HOME for a moment
 public class PortalCollection : ICollectionFixture<PortalFixture>;
 
 [Collection(nameof(PortalFixture))]
