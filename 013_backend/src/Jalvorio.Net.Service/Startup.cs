@@ -43,6 +43,8 @@ using Jalvorio.Net.Service.Infrastructure;
 using Jalvorio.Net.Service.SignalR;
 using Microsoft.JSInterop;
 using MvvmGen.Events;
+using Jalvorio.Net.Service.Components;
+using Radzen;
 
 namespace Jalvorio.Net.Service;
 
@@ -73,9 +75,12 @@ public class Startup
         app.UseRouting();
 
         app.UseAuthentication();
+        app.UseAuthorization();
+        app.UseAntiforgery();
 
         app.UseEndpoints(endpoints =>
         {
+            endpoints.MapRazorComponents<App>().AddInteractiveServerRenderMode();
             endpoints.MapRazorPages();
             endpoints.MapHub<JalvorioHub>("/jalvorioHub");
             endpoints.MapControllers();
@@ -90,6 +95,9 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddRazorPages();
+        services.AddRazorComponents().AddInteractiveServerComponents();
+        services.AddRadzenComponents();
+        services.AddAuthorization();
         services.AddSignalR();
         services.AddControllers();
         services.AddMvc().AddViewLocalization();

@@ -84,11 +84,12 @@ public class ServiceInfrastructure : IServiceInfrastructure
         m_EventAggregator.Publish(new UpdateNetmansEvent());
     }
 
-    // nothing in the web UI listens for the services or the state yet
     public void OnUpdateServices()
     {
+        m_EventAggregator.Publish(new UpdateServicesEvent());
     }
 
+    // nothing in the web UI listens for the state yet
     public void OnUpdateStatus()
     {
     }

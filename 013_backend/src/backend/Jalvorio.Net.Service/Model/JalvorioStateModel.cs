@@ -20,7 +20,7 @@ public class JalvorioStateModel
         this.m_Info = info;
         this.m_UpdateCheck = updateCheck;
         this.m_LicenseInformation = licenseInformation;
-        this.m_Version = new Version(version);
+        this.m_Version = System.Version.TryParse(version, out var parsed) ? parsed : new Version();
     }
     public int BetaRemainingDays => this.m_LicenseInformation.BetaRemainingDays;
 
@@ -29,11 +29,11 @@ public class JalvorioStateModel
     public string HtmlVersion
         => this.IsBeta
             ? string.IsNullOrWhiteSpace(this.m_UpdateCheck.DownloadUrl)
-                ? $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version} ({this.m_UpdateCheck.Info}) [{string.Format(Translations.BetaVersion, this.BetaRemainingDays)}]</b><span>"
-                : $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version}&nbsp;&nbsp;&nbsp;<a href='{this.m_UpdateCheck.DownloadUrl}' target='_blank'><i class='bi bi-save-fill'></i> {this.m_UpdateCheck.Info} {this.m_UpdateCheck.DownloadVersion} </a></b> [{string.Format(Translations.BetaVersion, this.BetaRemainingDays)}]<span>"
+                ? $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version} ({this.m_UpdateCheck.Info}) [{string.Format(Translations.BetaVersion, this.BetaRemainingDays)}]</b></span>"
+                : $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version}&nbsp;&nbsp;&nbsp;<a href='{this.m_UpdateCheck.DownloadUrl}' target='_blank'><i class='bi bi-save-fill'></i> {this.m_UpdateCheck.Info} {this.m_UpdateCheck.DownloadVersion} </a></b> [{string.Format(Translations.BetaVersion, this.BetaRemainingDays)}]</span>"
             : string.IsNullOrWhiteSpace(this.m_UpdateCheck.DownloadUrl)
-                ? $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version} ({this.m_UpdateCheck.Info})</b><span>"
-                : $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version}&nbsp;&nbsp;&nbsp;<a href='{this.m_UpdateCheck.DownloadUrl}' target='_blank'><i class='bi bi-save-fill'></i> {this.m_UpdateCheck.Info} {this.m_UpdateCheck.DownloadVersion} </a></b><span>";
+                ? $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version} ({this.m_UpdateCheck.Info})</b></span>"
+                : $"<span class='{this.m_UpdateCheck.Color}'><i class='{this.m_UpdateCheck.Symbol}'></i> <b>{this.Version}&nbsp;&nbsp;&nbsp;<a href='{this.m_UpdateCheck.DownloadUrl}' target='_blank'><i class='bi bi-save-fill'></i> {this.m_UpdateCheck.Info} {this.m_UpdateCheck.DownloadVersion} </a></b></span>";
     public string Info => this.m_LicenseInformation.Info;
 
     public bool IsBeta => this.m_LicenseInformation.IsBeta;
@@ -49,7 +49,7 @@ public class JalvorioStateModel
             ? $"{this.m_LicenseInformation.Provider} [{Translations.RegistrationValidUntil} {this.m_LicenseInformation.FreeRegistrationExpiryDate:d}]" 
             : this.m_LicenseInformation.Provider;
 
-    public string RegistrationRenewalText => this.m_LicenseInformation.Info;
+    public string RegistrationRenewalText => this.m_LicenseInformation.RegistrationRenewalText;
 
     public string SecurityDescription => this.m_Info.SecurityDescription;
 
