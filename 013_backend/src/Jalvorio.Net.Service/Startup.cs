@@ -86,6 +86,8 @@ public class Startup
             endpoints.MapControllers();
         });
 
+        // no licence is read anywhere: its state is unknown (demo mode)
+        app.ApplicationServices.GetRequiredService<LicenseInformation>().SetLicenseState(Jalvorio.Net.Interfaces.Enums.LicenseType.Unknown, string.Empty, string.Empty);
         var core = app.ApplicationServices.GetRequiredService<JalvorioCore>();
         core.Start();
         app.ApplicationServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(core.Stop);
