@@ -173,18 +173,29 @@ public class PortalTests(PortalFixture portal)
     public void NotificationServiceGetsLoginAndLogoutNotices()
     {
         using var notifier = new Client("TEST0_NTFY", "NOTIFIER01");
+        var other = new Client("NTFY0TEST1", "SITE000001");
+        string NoticeAbout(Client client) // notices of clients that earlier tests closed may come in between
+        {
+            var notice = notifier.Receive()!;
+            while (!notice.EndsWith(client.Key))
+            {
+                notifier.Ready();
+                notice = notifier.Receive()!;
+            }
+
+            notifier.Ready();
+            return notice;
+        }
+
         notifier.Login();
         notifier.Ready();
-        Assert.EndsWith("+" + notifier.Key, notifier.Receive()); // its own login
-        notifier.Ready();
+        Assert.EndsWith("+" + notifier.Key, NoticeAbout(notifier)); // its own login
 
-        var other = new Client("NTFY0TEST1", "SITE000001");
         other.Login();
-        Assert.EndsWith("+" + other.Key, notifier.Receive());
-        notifier.Ready();
+        Assert.EndsWith("+" + other.Key, NoticeAbout(other));
         other.Dispose();
 
-        Assert.EndsWith("-" + other.Key, notifier.Receive());
+        Assert.EndsWith("-" + other.Key, NoticeAbout(other));
     }
 
     [Fact]
