@@ -21,17 +21,8 @@ namespace Jalvorio.Net.Service.Model
         /// <param name="other">The other.</param>
         public FoundJalvorioModel(IJalvorioData other)
         {
-            HostName = other.HostName;
-            IPAddresses = other.IPAddresses;
-            IsActive = other.IsActive;
+            Update(other);
             IsDead = other.IsDead;
-            IsProxy = other.IsProxy;
-            LastDetected = other.LastDetected;
-            OurInstance = other.OurInstance;
-            ProxyIPAddresses = other.ProxyIPAddresses;
-            Role = other.Role;
-            Url = other.Url;
-            Version = other.Version;
         }
 
         /// <summary>
