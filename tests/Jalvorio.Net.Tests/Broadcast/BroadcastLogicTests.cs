@@ -12,6 +12,8 @@ using Jalvorio.Net.Interfaces.Enums;
 using Jalvorio.Net.Interfaces.Eventhandler;
 using Jalvorio.Net.Interfaces.Platform;
 using Jalvorio.Net.SimpleConfig;
+using Jalvorio.Net.Tests.Portal;
+using static Jalvorio.Net.Tests.Portal.PortalTests;
 using Xunit;
 
 // BroadcastLogic with the real domain factory, instance list, settings and network info, unlicensed as the program runs.
@@ -34,10 +36,10 @@ public class BroadcastLogicTests
     }
 
     [Fact]
-    public async Task UnlicensedActiveInstanceAnswersOnlyItsOwnHostAndTurnsPassiveBesideAnActiveOne()
+    public void UnlicensedActiveInstanceAnswersOnlyItsOwnHostAndTurnsPassiveBesideAnActiveOne()
     {
         var setup = new LogicSetup();
-        await LogicSetup.Until(() => !setup.Logic.BePassive, 30); // alone it turns active after two request cycles
+        Until(() => !setup.Logic.BePassive, 30); // alone it turns active after two request cycles
 
         setup.Receive("AWN-REQUEST from Jalvorio.Net 5a0c7f3e-8d1b-4c2a-9e6f-1b2c3d4e5f60 3.1.4.1 >1<", OtherHost);
         Assert.Empty(setup.Adapter.Answers);
@@ -64,7 +66,7 @@ public class BroadcastLogicTimeoutTests
 
         await Task.Delay(16000); // three clean-ups have run
         Assert.Single(setup.Others);
-        await LogicSetup.Until(() => !setup.Others.Any(), 40);
+        Until(() => !setup.Others.Any(), 40);
     }
 }
 
@@ -77,7 +79,7 @@ internal sealed class LogicSetup
     {
         var factory = new MilanixDomainFactory();
         m_Collection.Add(factory.GetJalvorioInternalData(string.Empty, null, "this host", true));
-        Logic = new BroadcastLogic(factory, Adapter, new NoPlatform(), new Unlicensed(), new NetworkInfo.NetworkInfo(),
+        Logic = new BroadcastLogic(factory, Adapter, new NoPlatform(), TestDouble.Of<ILicenseInformation>() /* unlicensed */, new NetworkInfo.NetworkInfo(),
                                    m_Collection, new SimpleRuntimeSettings()) { Enabled = true };
     }
 
@@ -88,15 +90,6 @@ internal sealed class LogicSetup
     internal void Receive(string text, string from) =>
         Logic.DataReceived(m_Receiver, new ReceiveEventArgs(text, new IPEndPoint(IPAddress.Parse(from), 23232), new IPEndPoint(IPAddress.Any, 23232)));
 
-    internal static async Task Until(Func<bool> condition, int seconds)
-    {
-        for (DateTime end = DateTime.Now.AddSeconds(seconds); !condition() && DateTime.Now < end;)
-        {
-            await Task.Delay(200);
-        }
-        Assert.True(condition());
-    }
-
     internal sealed class RecordingAdapter : IBroadcastAdapter
     {
         internal List<(string Response, IPEndPoint To)> Answers { get; } = [];
@@ -104,12 +97,6 @@ internal sealed class LogicSetup
         public bool Enabled { get; set; }
         public void SendBroadcastRequest() { }
         public void SendUnicastResponse(string response, IPEndPoint ep, Socket s) => Answers.Add((response, ep));
-    }
-
-    private sealed class Unlicensed : ILicenseInformation
-    {
-        public bool IsLicensed => false;
-        public bool IsLiveStream => false;
     }
 
     // BroadcastLogic asks the platform only for host names (GetNameFromIp) and falls back to the address when it throws

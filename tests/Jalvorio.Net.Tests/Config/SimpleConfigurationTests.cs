@@ -3,11 +3,13 @@ namespace Jalvorio.Net.Tests.Config;
 using Jalvorio.Net.Interfaces.Enums;
 using Jalvorio.Net.Interfaces.Platform;
 using Jalvorio.Net.SimpleConfig;
+using Jalvorio.Net.Tests.Portal;
 using Xunit;
 
 public sealed class SimpleConfigurationTests : IDisposable
 {
-    private readonly TempPlatform m_Platform = new();
+    // only AppDir is read by SimpleConfiguration's load and save
+    private readonly ISystemPlatform m_Platform = TestDouble.Of<ISystemPlatform>(("AppDir", Directory.CreateTempSubdirectory("jvcfg").FullName));
 
     public void Dispose() => Directory.Delete(m_Platform.AppDir, true);
 
@@ -76,24 +78,5 @@ public sealed class SimpleConfigurationTests : IDisposable
         config.GetDataStorageConfiguration().Mode = InternalDataStorage.Classic;
         config.GetTimesyncConfiguration().SyncMode = TimeSyncMode.Off;
         config.GetM2MConfiguration().LocationTriggerData = "52.1;8.6;500";
-    }
-
-    // Only AppDir is read by SimpleConfiguration's load and save.
-    private sealed class TempPlatform : ISystemPlatform
-    {
-        public string AppDir { get; } = Directory.CreateTempSubdirectory("jvcfg").FullName;
-        public string DatabaseDir => throw new NotSupportedException();
-        public string EmptyDataBasePath => throw new NotSupportedException();
-        public string LogDir => throw new NotSupportedException();
-        public int MajorVersion => throw new NotSupportedException();
-        public PlatformType Platform => PlatformType.Linux;
-        public bool UserMode => true;
-        public Task<LoginResult> AuthenticateUserAsync(string user, string password, string oneTimeCode, out nint token) => throw new NotSupportedException();
-        public void FreeUserToken(nint token) => throw new NotSupportedException();
-        public string GetFriendlyOsName() => throw new NotSupportedException();
-        public string GetNameFromIp(string ip) => throw new NotSupportedException();
-        public string GetRunTimeInfo() => throw new NotSupportedException();
-        public bool IsAdminUser(string user, nint token) => throw new NotSupportedException();
-        public bool SetDate(DateTime date) => throw new NotSupportedException();
     }
 }

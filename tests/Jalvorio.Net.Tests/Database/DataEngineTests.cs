@@ -7,7 +7,6 @@ using Jalvorio.Net.Interfaces.Enums;
 using Jalvorio.Net.Interfaces.Infrastructure;
 using Jalvorio.Net.Interfaces.WebUI;
 using Jalvorio.Net.Kernel;
-using Jalvorio.Net.Platform;
 using Jalvorio.Net.SimpleConfig;
 using Jalvorio.Net.Tests.Portal;
 using Jalvorio.Net.TurboDBAdapter;
@@ -20,10 +19,7 @@ public class DataEngineTests
     public void DatabaseOfTheOldNameIsTakenOverAtStart()
     {
         var dir = Directory.CreateTempSubdirectory("jv-engine").FullName;
-        var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
-        var platform = new PlatformLinux(true);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
+        var platform = PortalFixture.PlatformIn(dir);
         try
         {
             var transferFactory = new TransferFactory();

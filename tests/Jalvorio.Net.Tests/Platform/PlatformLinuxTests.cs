@@ -69,7 +69,7 @@ public class PlatformLinuxTests
         Assert.Equal(("jv", pwd, disabled), (s.UserName, s.Pwd, s.IsDisabled));
     }
 
-    private static void Run(string program, string? input, params string[] args)
+    internal static void Run(string program, string? input, params string[] args)
     {
         var start = new ProcessStartInfo(program, args) { RedirectStandardInput = input != null };
         using var process = Process.Start(start)!;

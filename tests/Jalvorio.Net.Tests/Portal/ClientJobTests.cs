@@ -29,7 +29,7 @@ public class ClientJobTests(PortalFixture portal)
         {
             sender.Login(diQual: 0);
             sender.Data("Q-RY 1", "stored for the query");
-            Until(() => Stored("QURY0TEST1", "stored for the query"));
+            Until(() => portal.Stored("QURY0TEST1", "stored for the query"));
         }
 
         using var client = ReadyClient("QURY0TEST1", "CLIENT0001", repeat: 0);
@@ -63,7 +63,7 @@ public class ClientJobTests(PortalFixture portal)
         {
             client.Login(diQual: 0);
             client.Ready();
-            Until(() => IsReady(client));
+            Until(() => portal.IsReady(client));
             client.Data("", "", "Q" + query);
         }
 
@@ -164,7 +164,7 @@ public class ClientJobTests(PortalFixture portal)
         }
         else
         {
-            Until(() => Stored("NETMNEQLIC", service));
+            Until(() => portal.Stored("NETMNEQLIC", service));
             Assert.False(portal.Contexts.Contains(key));
         }
     }
@@ -193,7 +193,7 @@ public class ClientJobTests(PortalFixture portal)
         var client = new Client(did, dloc);
         client.Login(repeat: repeat, prio: prio);
         client.Ready();
-        Until(() => IsReady(client));
+        Until(() => portal.IsReady(client));
         return client;
     }
 
@@ -236,14 +236,5 @@ public class ClientJobTests(PortalFixture portal)
             seed.Data("", "a seed", "IX");
             Until(() => File.Exists(file));
         }
-    }
-
-    private bool IsReady(Client client) =>
-        portal.Contexts.Contains(client.Key) && portal.Contexts[client.Key] is { State: ServiceState.Waiting, CanReceive: true };
-
-    private bool Stored(string did, string text)
-    {
-        var data = portal.Database.GetDatabaseAdapterFactory().GetDataAdapter();
-        return data.Read(data.GetMaxId()) is { } dto && dto.DId == did && dto.Data == text;
     }
 }

@@ -36,12 +36,7 @@ public sealed class PortalFixture : IDisposable
 
     public PortalFixture()
     {
-        // PlatformLinux in user mode puts AppDir and DatabaseDir under XDG_DATA_HOME/jalvorio
-        var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_Dir);
-        var platform = new PlatformLinux(true);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
-
+        var platform = PlatformIn(m_Dir);
         var settings = Settings;
         AppDir = platform.AppDir;
         var domainFactory = new MilanixDomainFactory();
@@ -70,6 +65,30 @@ public sealed class PortalFixture : IDisposable
 
     public IDatabaseAdapter Database { get; }
 
+    /// <summary>PlatformLinux in user mode, its AppDir and DatabaseDir under dir/jalvorio (XDG_DATA_HOME for a moment).</summary>
+    public static PlatformLinux PlatformIn(string dir)
+    {
+        var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        var platform = new PlatformLinux(true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
+        return platform;
+    }
+
+    public bool LoggedIn(Client client) =>
+        Contexts.Contains(client.Key) && Contexts[client.Key].State is ServiceState.Connected or ServiceState.Waiting;
+
+    /// <summary>Logged in, and the server has taken its ready.</summary>
+    public bool IsReady(Client client) =>
+        LoggedIn(client) && Contexts[client.Key] is { State: ServiceState.Waiting, CanReceive: true };
+
+    /// <summary>The newest stored data record is this one.</summary>
+    public bool Stored(string did, string text)
+    {
+        var data = Database.GetDatabaseAdapterFactory().GetDataAdapter();
+        return data.Read(data.GetMaxId()) is { } dto && dto.DId == did && dto.Data == text;
+    }
+
     public void Dispose()
     {
         m_Portal.Enabled = false;
@@ -96,7 +115,7 @@ public class PortalTests(PortalFixture portal)
 
         if (taken)
         {
-            Until(() => LoggedIn(client));
+            Until(() => portal.LoggedIn(client));
             Assert.Contains(portal.Database.GetDatabaseAdapterFactory().GetContextAdapter().ReadAll(),
                 c => c.DId == did && c.Description == "test login");
         }
@@ -113,10 +132,10 @@ public class PortalTests(PortalFixture portal)
         using var receiver = new Client("DATA0TEST1", "RECEIVER01");
         receiver.Login();
         receiver.Ready();
-        Until(() => IsReady(receiver));
+        Until(() => portal.IsReady(receiver));
         using var sender = new Client("DATA0TEST1", "SENDER0001");
         sender.Login(diQual: 0);
-        Until(() => LoggedIn(sender));
+        Until(() => portal.LoggedIn(sender));
 
         sender.Data("M-AB 1234", "Hello world");
 
@@ -124,7 +143,7 @@ public class PortalTests(PortalFixture portal)
         Assert.StartsWith("S", received);
         Assert.Contains("M-AB 1234", received);
         Assert.EndsWith("Hello world", received);
-        Until(() => Stored("DATA0TEST1", "Hello world"));
+        Until(() => portal.Stored("DATA0TEST1", "Hello world"));
     }
 
     [Theory]
@@ -134,11 +153,11 @@ public class PortalTests(PortalFixture portal)
     {
         using var receiver = new Client(did, "RECEIVER01");
         receiver.Login(repeat: repeat);
-        Until(() => LoggedIn(receiver));
+        Until(() => portal.LoggedIn(receiver));
         using var sender = new Client(did, "SENDER0001");
         sender.Login(diQual: 0);
         sender.Data("F-IR 1", "before the first ready");
-        Until(() => Stored(did, "before the first ready"));
+        Until(() => portal.Stored(did, "before the first ready"));
 
         receiver.Ready();
 
@@ -152,15 +171,15 @@ public class PortalTests(PortalFixture portal)
         {
             before.Login();
             before.Ready();
-            Until(() => IsReady(before));
+            Until(() => portal.IsReady(before));
         }
 
         Until(() => portal.Contexts[Client.KeyOf("KEPT0TEST1", "RECEIVER01")].State == ServiceState.Disconnected);
         using var sender = new Client("KEPT0TEST1", "SENDER0001");
         sender.Login(diQual: 0);
-        Until(() => LoggedIn(sender));
+        Until(() => portal.LoggedIn(sender));
         sender.Data("K-EP 1", "kept for the receiver");
-        Until(() => Stored("KEPT0TEST1", "kept for the receiver"));
+        Until(() => portal.Stored("KEPT0TEST1", "kept for the receiver"));
 
         using var receiver = new Client("KEPT0TEST1", "RECEIVER01");
         receiver.Login();
@@ -219,21 +238,9 @@ public class PortalTests(PortalFixture portal)
         Assert.False(Validator.CheckLicense("ACME0TOOL1", new string(' ', 20)));
     }
 
-    private bool LoggedIn(Client client) =>
-        portal.Contexts.Contains(client.Key) && portal.Contexts[client.Key].State is ServiceState.Connected or ServiceState.Waiting;
-
-    private bool IsReady(Client client) =>
-        LoggedIn(client) && portal.Contexts[client.Key] is { State: ServiceState.Waiting, CanReceive: true };
-
-    private bool Stored(string did, string text)
+    internal static void Until(Func<bool> condition, int seconds = 5)
     {
-        var data = portal.Database.GetDatabaseAdapterFactory().GetDataAdapter();
-        return data.Read(data.GetMaxId()) is { } dto && dto.DId == did && dto.Data == text;
-    }
-
-    internal static void Until(Func<bool> condition)
-    {
-        var end = DateTime.Now.AddSeconds(5);
+        var end = DateTime.Now.AddSeconds(seconds);
         while (!condition() && DateTime.Now < end)
         {
             Thread.Sleep(20);
@@ -246,7 +253,7 @@ public class PortalTests(PortalFixture portal)
 /// <summary>
 /// A Milanix client on 127.0.0.1:23232, version 01.75, single byte; telegrams as domain-protocol.md §5.8 shows them.
 /// </summary>
-internal sealed class Client(string did, string dloc) : IDisposable
+public sealed class Client(string did, string dloc) : IDisposable
 {
     private readonly TcpClient m_Tcp = new("127.0.0.1", 23232) { ReceiveTimeout = 5000 };
 

@@ -1,10 +1,10 @@
-using System.Net.Sockets;
-using System.Text;
 using Jalvorio.Net.Interfaces.Adapter;
 using Jalvorio.Net.Interfaces.Collections;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
+using Jalvorio.Net.Tests.Portal;
+using static Jalvorio.Net.Tests.Portal.PortalTests;
 
 namespace Jalvorio.Net.Tests.Program;
 
@@ -29,14 +29,13 @@ public class ProgramTests
         {
             using (var host = await StartAsync())
             {
-                using (var client = new TcpClient("127.0.0.1", 23232))
+                using (var client = new Client("ACME0TOOL1", "WORKSHOP01"))
                 {
-                    // telegrams as notes domain-protocol.md 5.8: login, then a data record for licence plate M-AB 1234
-                    Send(client, 'L', $"C511{"",20}1{"",14}{"test login",-75}{"",5}");
-                    Send(client, 'S', $"I3{"",20}{"M-AB 1234",-15}{"",35}0000{"",80}D0011Hello world");
+                    client.Login();
+                    client.Data("M-AB 1234", "Hello world");
 
                     var data = host.Services.GetRequiredService<IDatabaseAdapter>().GetDatabaseAdapterFactory().GetDataAdapter();
-                    await Until(() => data.Read(data.GetMaxId()) is { DId: "ACME0TOOL1", Data: "Hello world" });
+                    Until(() => data.Read(data.GetMaxId()) is { DId: "ACME0TOOL1", Data: "Hello world" }, 10);
                     Assert.True(host.Services.GetRequiredService<IContextCollection>().Contains(Key));
                 }
 
@@ -61,18 +60,5 @@ public class ProgramTests
         var host = Service.Program.CreateHostBuilder(["--userMode", "true", "--urls", "http://127.0.0.1:0"]).Build();
         await host.StartAsync();
         return host;
-    }
-
-    private static void Send(TcpClient client, char id, string body) =>
-        client.GetStream().Write(Encoding.Latin1.GetBytes($"{id}01.75ACME0TOOL1WORKSHOP01{DateTime.Now:yyyyMMddHHmmss}{body}"));
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var end = DateTime.Now.AddSeconds(10); !condition() && DateTime.Now < end;)
-        {
-            await Task.Delay(50);
-        }
-
-        Assert.True(condition());
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -10,6 +9,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
+using static Jalvorio.Net.Tests.Platform.PlatformLinuxTests;
 
 namespace Jalvorio.Net.Tests.Web;
 
@@ -45,18 +45,6 @@ public sealed class WebHost : IAsyncLifetime
         Run("userdel", null, Admin);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_Xdg);
         Directory.Delete(m_Dir, true);
-    }
-
-    private static void Run(string program, string? input, params string[] args)
-    {
-        using var process = Process.Start(new ProcessStartInfo(program, args) { RedirectStandardInput = input != null })!;
-        if (input != null)
-        {
-            process.StandardInput.Write(input);
-            process.StandardInput.Close();
-        }
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{program} {string.Join(' ', args)} exited with {process.ExitCode}");
     }
 
     private readonly string m_Xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? string.Empty;

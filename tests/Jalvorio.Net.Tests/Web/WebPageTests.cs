@@ -19,6 +19,7 @@ using Jalvorio.Net.Service.Interfaces;
 using Jalvorio.Net.Service.Model;
 using Jalvorio.Net.Service.Services;
 using Jalvorio.Net.SimpleConfig;
+using Jalvorio.Net.Tests.Portal;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.JSInterop;
@@ -29,15 +30,14 @@ using Xunit;
 namespace Jalvorio.Net.Tests.Web;
 
 /// <summary>
-/// The pages with their components (bUnit), on settings in a temporary XDG_DATA_HOME (so beside the host tests, not in parallel).
+/// The pages with their components (bUnit), on settings in a temporary folder.
 /// </summary>
 [Collection(nameof(Program.ProgramTests))]
 public class WebPageTests : IDisposable
 {
     public WebPageTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_Dir);
-        m_Platform = new PlatformLinux(userMode: true);
+        m_Platform = PortalFixture.PlatformIn(m_Dir);
         m_Configuration = new SimpleConfiguration(m_Platform);
         m_Infrastructure = new ServiceInfrastructure(m_Configuration, m_Events, m_Contexts, new MilanixDomainFactory(), null!,
             m_License, m_Instances, null!, null!, m_Platform, null!, m_Configuration.GetRuntimeConfiguration(), new TransferFactory());
@@ -121,7 +121,6 @@ public class WebPageTests : IDisposable
     public void Dispose()
     {
         m_Context.Dispose();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_Xdg);
         Directory.Delete(m_Dir, true);
     }
 
@@ -138,7 +137,6 @@ public class WebPageTests : IDisposable
     private static IElement Button<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll("button").First(b => b.TextContent.Contains(text));
 
-    private readonly string m_Xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? string.Empty;
     private readonly string m_Dir = Directory.CreateTempSubdirectory("jv-web").FullName;
     private readonly BunitContext m_Context = new();
     private readonly EventAggregator m_Events = new();
