@@ -48,10 +48,13 @@ public class JalvorioCore
             .ReadContextCollection(m_Infrastructure.ContextCollection);
         s_Logger.Info($"{m_Infrastructure.ContextCollection.Count} saved service context(s) read");
 
-        // the internal data storage: answers the queries to '*****' DIds, always ready
-        var storage = m_Infrastructure.TransferFactory.GetServiceContextObject(ServiceType.Internal);
-        (storage.DId, storage.DLoc, storage.State, storage.InputQuality, storage.DPrio) = ("NETMN*****", "JALVORIO", ServiceState.LoggedIn, 2, 9);
-        m_Infrastructure.ContextCollection.Update(storage);
+        // the internal data storage, when the settings enable it: answers the queries to '*****' DIds, always ready
+        if (m_Infrastructure.Settings.DataStorage == InternalDataStorage.Classic)
+        {
+            var storage = m_Infrastructure.TransferFactory.GetServiceContextObject(ServiceType.Internal);
+            (storage.DId, storage.DLoc, storage.State, storage.InputQuality, storage.DPrio) = ("NETMN*****", "JALVORIO", ServiceState.LoggedIn, 2, 9);
+            m_Infrastructure.ContextCollection.Update(storage);
+        }
 
         m_Logic.BroadcastLogic.NetmansChanged += OnNetmansChanged;
         m_Logic.BroadcastLogic.StateChanged += OnStateChanged;

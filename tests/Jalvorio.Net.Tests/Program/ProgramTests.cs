@@ -1,5 +1,6 @@
 using Jalvorio.Net.Interfaces.Adapter;
 using Jalvorio.Net.Interfaces.Collections;
+using Jalvorio.Net.Interfaces.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -38,12 +39,17 @@ public class ProgramTests
                     Until(() => data.Read(data.GetMaxId()) is { DId: "ACME0TOOL1", Data: "Hello world" }, 10);
                     Assert.True(host.Services.GetRequiredService<IContextCollection>().Contains(Key));
                 }
+                Assert.False(host.Services.GetRequiredService<IContextCollection>().Contains(Storage)); // off by default
+                var settings = host.Services.GetRequiredService<IConfigurationAdapter>();
+                settings.GetDataStorageConfiguration().Mode = InternalDataStorage.Classic; // ticked and saved: on after a restart
+                await settings.SaveAsync();
 
                 await host.StopAsync();
             }
 
             using var again = await StartAsync();
             Assert.True(again.Services.GetRequiredService<IContextCollection>().Contains(Key));
+            Assert.True(again.Services.GetRequiredService<IContextCollection>().Contains(Storage));
             await again.StopAsync();
         }
         finally
@@ -54,6 +60,7 @@ public class ProgramTests
     }
 
     private const string Key = "ACME0TOOL1/WORKSHOP01";
+    private static readonly string Storage = Client.KeyOf("NETMN*****", "JALVORIO");
 
     private static async Task<IHost> StartAsync()
     {

@@ -97,10 +97,14 @@ public class WebPageTests : IDisposable
     }
 
     [Fact]
-    public async Task M2mSaveStoresTheLocationTriggerWithTheBrowserPositionOrShowsTheLocateError()
+    public async Task M2mSaveStoresTheTriggersAndTheLocationWithTheBrowserPositionOrShowsTheLocateError()
     {
         var cut = m_Context.Render<M2m>();
         m_Context.JSInterop.VerifyInvoke("addTooltips");
+        Assert.Equal([Translations.TriggerNameBrake, Translations.TriggerNameGas, Translations.TriggerNameLift, Translations.TriggerNameObd,
+            Translations.TriggerNameParticle, Translations.TriggerNameSmoke, Translations.TriggerNameSuspension],
+            cut.FindComponent<M2mTrigger>().FindAll("label").Select(l => l.TextContent));
+        Input(cut, Translations.TriggerNameObd).Change("12");
 
         Input(cut, Translations.LocCity).Change("Munich");
         var geolocation = m_Context.JSInterop.SetupModule("./_content/Blazor.Geolocation/geolocation.js");
@@ -116,6 +120,7 @@ public class WebPageTests : IDisposable
         var saved = M2mLocationTriggerModel.FromJson(new SimpleConfiguration(m_Platform).GetRuntimeConfiguration().LocationTrigger);
         Assert.Equal(("Munich", 48.1374, 11.5755), (saved.Location.City, saved.Location.Wpt.Lat, saved.Location.Wpt.Lon));
         Assert.Equal(saved.Location.City, m_Infrastructure.LocationTrigger.Location.City);
+        Assert.Equal((7, 12), (saved.Triggers.Count, saved.Triggers.Single(t => t.Name == "obd").Cycles));
     }
 
     public void Dispose()
