@@ -28,7 +28,7 @@ public class ClientJobTests(PortalFixture portal)
         using (var sender = new Client("QURY0TEST1", "SENDER0001"))
         {
             sender.Login(diQual: 0);
-            sender.Data("Q-RY 1", "stored for the query");
+            sender.Data($"Q-RY {operation}", "stored for the query"); // a plate per case: a record with the same reference replaces the stored one
             Until(() => portal.Stored("QURY0TEST1", "stored for the query"));
         }
 
