@@ -72,7 +72,7 @@ namespace Jalvorio.Net.ProtocolEngine
                     return;
                 }
 
-                if (m_Encoding.CodePage == RuntimeSettings.NonUnicodeEncoding)
+                if (m_Encoding.CodePage == RuntimeSettings.NonUnicodeEncoding || value.CodePage == RuntimeSettings.NonUnicodeEncoding)
                 {
                     m_Logger.Debug($"Encoding changed from {m_Encoding.CodePage} to {value.CodePage}");
                     m_Encoding = value;
@@ -99,7 +99,7 @@ namespace Jalvorio.Net.ProtocolEngine
 
         public IRuntimeSettings RuntimeSettings { get; }
 
-        public string State => CurrentState.State;
+        public EngineState State => CurrentState.State;
 
         public int Decode(byte[] buffer, int length)
         {

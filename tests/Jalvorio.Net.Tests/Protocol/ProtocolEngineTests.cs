@@ -100,6 +100,18 @@ public class ProtocolEngineTests
         Assert.Equal((DataType.Blob, 0), (data.DataType, data.Length));
     }
 
+    [Fact]
+    public void LoginNamingTheNonUnicodeCodePageSetsAUnicodeEngineBackToIt()
+    {
+        var engine = Engine();
+        var login = "L02.00" + Head[5..] + Login[40..^5] + "1252 ";
+        Assert.IsAssignableFrom<IMilanixLogin>(Read(engine, Bytes(login, 1200)));
+        Assert.Equal((1252, 1), (engine.Encoding.CodePage, engine.CharSize));
+        engine.Reset();
+        var ready = Assert.IsAssignableFrom<IMilanixReady>(Read(engine, Bytes(Ready, 1252)));
+        Assert.Equal(new DateTime(2024, 12, 31, 23, 59, 59), ready.SincePointInTime);
+    }
+
     [Theory]
     [InlineData('S', 0, "X", EngineState.Error, ProtocolError.HeaderIdNotCorrect)] // the header keeps 'S', the data state then fails
     [InlineData('L', 1, "01.99", EngineState.Error, ProtocolError.VersionNotCorrect)]

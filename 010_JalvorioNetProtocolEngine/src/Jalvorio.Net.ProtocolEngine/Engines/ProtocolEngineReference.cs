@@ -81,7 +81,7 @@ public class ProtocolEngineReference : IProtocolEngine
 				return;
 			}
 
-			if (m_Encoding.CodePage == RuntimeSettings.NonUnicodeEncoding)
+			if (m_Encoding.CodePage == RuntimeSettings.NonUnicodeEncoding || value.CodePage == RuntimeSettings.NonUnicodeEncoding)
 			{
 				m_Logger.Debug($"Encoding changed from {m_Encoding.CodePage} to {value.CodePage}");
 				m_Encoding = value;
