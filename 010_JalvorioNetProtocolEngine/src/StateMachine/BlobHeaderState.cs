@@ -23,7 +23,7 @@ public class BlobHeaderState : ProtocolStateBase, IProtocolState
 
     public int Decode(byte[] buffer, int length, string context = null)
     {
-        if (length < NumberOfCharsToRead)
+        if (length < (NumberOfCharsToRead + 40) * m_EngineReference.CharSize)
         {
             m_EngineReference.ErrorCount++;
             m_EngineReference.LastFatalError = ProtocolError.IncompletePackageDetected;

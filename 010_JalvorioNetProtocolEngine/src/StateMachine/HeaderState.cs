@@ -17,7 +17,7 @@ public class HeaderState : ProtocolStateBase, IProtocolState
     {
         m_Base = m_EngineReference.DomainFactory.GetBase();
         m_Base.Header.Tag = Interlocked.Increment(ref s_Tag);
-        m_Logger.Trace($"Created new id {s_Tag}");
+        m_Logger.Trace($"Created new id {m_Base.Header.Tag}");
         NumberOfCharsToRead = HeaderLength;
         m_EngineReference.LastFatalError = ProtocolError.Ok;
     }
@@ -61,7 +61,7 @@ public class HeaderState : ProtocolStateBase, IProtocolState
         {
             m_Base = m_EngineReference.DomainFactory.GetBase();
             m_Base.Header.Tag = Interlocked.Increment(ref s_Tag);
-            m_Logger.Trace($"Created new id {s_Tag}");
+            m_Logger.Trace($"Created new id {m_Base.Header.Tag}");
         }
         else
         {

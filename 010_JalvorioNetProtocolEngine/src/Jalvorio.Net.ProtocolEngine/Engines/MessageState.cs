@@ -28,7 +28,7 @@ public class MessageState : ProtocolStateBase, IProtocolState
 	public int Decode(byte[] buffer, int length, string context = null)
 	{
 		var nextState = 0;
-		if (length < NumberOfCharsToRead + ProtocolSizes.HeaderSize * m_EngineReference.CharSize)
+		if (length < (NumberOfCharsToRead + ProtocolSizes.HeaderSize) * m_EngineReference.CharSize)
 		{
 			m_EngineReference.ErrorCount++;
 			m_EngineReference.LastFatalError = ProtocolError.MilanixSize;

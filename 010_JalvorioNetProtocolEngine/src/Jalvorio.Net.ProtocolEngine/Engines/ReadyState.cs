@@ -28,7 +28,7 @@ public class ReadyState : ProtocolStateBase, IProtocolState
 	public int Decode(byte[] buffer, int length, string context = null)
 	{
 		int nextState;
-		if (length < NumberOfCharsToRead + ProtocolSizes.HeaderSize * m_EngineReference.CharSize)
+		if (length < (NumberOfCharsToRead + ProtocolSizes.HeaderSize) * m_EngineReference.CharSize)
 		{
 			nextState = ChangeState(m_EngineReference.ErrorState);
 		}
