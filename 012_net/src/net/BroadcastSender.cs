@@ -89,7 +89,9 @@ namespace Jalvorio.Net.Broadcast
                 throw new ArgumentNullException(nameof(m_Broadcasters), "BroadcastSender: no local Interfaces");
             }
 
-            Broadcaster[] Broadcasters = m_Broadcasters.ToArray();
+            Broadcaster[] Broadcasters;
+            lock (m_LockObject)
+                Broadcasters = m_Broadcasters.ToArray();
             if (Broadcasters.Length == 0)
             {
                 s_Logger.Warn("BroadcastSender.SendbroadcastRequest: m_Broadcasters are empty!");
@@ -170,7 +172,10 @@ namespace Jalvorio.Net.Broadcast
                 }
                 else
                 {
-                    foreach (Broadcaster broadcaster in m_Broadcasters.ToArray())
+                    Broadcaster[] broadcasters;
+                    lock (m_LockObject)
+                        broadcasters = m_Broadcasters.ToArray();
+                    foreach (Broadcaster broadcaster in broadcasters)
                     {
                         if (broadcaster.LocalEndPoint.Address.Equals(IPAddress.Any) || broadcaster.Socket == null)
                         {
@@ -363,7 +368,8 @@ namespace Jalvorio.Net.Broadcast
                 {
                     s_Logger.Warn($"BroadcastSender.EndSendTo [enabled]: {(ep != null ? ep.ToString() : "")} {ex.ErrorCode},{ex.SocketErrorCode},{ex.Message}");
                     RemoveInterfaceWithSocket(socket);
-                    UpdateLists();
+                    lock (m_LockObject)
+                        UpdateLists();
                 }
                 else // ignore Enabled state
                 {
@@ -448,7 +454,8 @@ namespace Jalvorio.Net.Broadcast
 
         private void RestartAllReceivers()
         {
-            UpdateLists();
+            lock (m_LockObject)
+                UpdateLists();
 
             Broadcaster[] Broadcasters = m_Broadcasters.ToArray();
             if (Broadcasters.Length == 0)

@@ -18,7 +18,15 @@ namespace Jalvorio.Net.Broadcast
                 UseBroadcast = true;
             }
 
-            Socket.Bind(endpoint);
+            try
+            {
+                Socket.Bind(endpoint);
+            }
+            catch
+            {
+                Socket.Dispose();
+                throw;
+            }
             Response = new byte[BufferSize];
             WaitingForReceive = false;
         }
