@@ -325,7 +325,7 @@ public class MilanixPortal : IMilanixPortal
                 {
                     otherCtx.Socket = null;
 
-                    otherCtx.CanReceive = context.Type == ServiceType.Basestation;
+                    otherCtx.CanReceive = otherCtx.Type == ServiceType.Basestation;
                     otherCtx.State = ServiceState.Inactive;
                     otherCtx.SendBuffer = null;
                     otherCtx.SendBlobBuffer = null;

@@ -81,6 +81,7 @@ public class PlatformSynology : ISystemPlatform
                 {
                     bool result = process.WaitForExit(2000);
                     s_Logger.Debug($"PlatformSynology.SetDate: {syncDateStr} result={result}");
+                    process.Dispose();
                 }
 
                 s_Logger.Debug("PlatformSynology.SetDate: " + syncTimeStr);
@@ -94,6 +95,7 @@ public class PlatformSynology : ISystemPlatform
                 {
                     bool result = process.WaitForExit(2000);
                     s_Logger.Debug($"PlatformSynology.SetDate: {syncTimeStr} result={result}");
+                    process.Dispose();
                 }
 
                 return true;
