@@ -337,19 +337,19 @@ public class Serializer : IMilanixSerializer
             {
                 int originalLength = data.DataLength;
 
+                if (context.Version != "02.00" && context.Version != "03.00" && originalLength > 823)
+                {
+                    originalLength = 823;
+                }
+                else if (originalLength > 1847)
+                {
+                    originalLength = 1847;
+                }
+
                 WriteString(stream, originalLength.ToAwnString(), 4, encoding);
 
                 if (!string.IsNullOrEmpty(data.Data))
                 {
-                    if (context.Version != "02.00" && context.Version != "03.00" && originalLength > 823)
-                    {
-                        originalLength = 823;
-                    }
-                    else if (originalLength > 1847)
-                    {
-                        originalLength = 1847;
-                    }
-
                     WriteString(stream, data.Data, originalLength, encoding);
                 }
             }

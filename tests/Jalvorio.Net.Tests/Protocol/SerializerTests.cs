@@ -56,6 +56,18 @@ public class SerializerTests
         AssertData(Read(Engine(), context.SendBuffer!) as IMilanixData, "Grüße aus der Werkstatt");
     }
 
+    // data longer than the frame holds: the length field gives what is written, so the frame decodes
+    [Theory, InlineData("01.75", 900, 823), InlineData("02.00", 1900, 1847)]
+    public void DataLongerThanTheFrameAnnouncesTheLengthSent(string version, int length, int sent)
+    {
+        var context = Context(1252, version);
+        var data = new string('x', length);
+        m_Serializer.Serialize(Dto(data, version: version), context);
+
+        Assert.Equal(201 + sent, context.SendBuffer!.Length);
+        AssertData(Read(Engine(), context.SendBuffer) as IMilanixData, data[..sent]);
+    }
+
     [Theory, InlineData(1252), InlineData(1200)]
     public void ValidatorMessageDecodesToTheSameValues(int codePage)
     {
