@@ -319,6 +319,10 @@ public class Serializer : IMilanixSerializer
                     WriteString(stream, length.ToAwnString(), 4, encoding);
                     WriteString(stream, data.Data, length, encoding);
                 }
+                else
+                {
+                    WriteString(stream, "0000", 4, encoding);
+                }
             }
             else
             {
