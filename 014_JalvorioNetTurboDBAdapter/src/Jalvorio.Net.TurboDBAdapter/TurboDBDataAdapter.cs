@@ -754,6 +754,7 @@ public class TurboDBDataAdapter : IDbDataAdapter
                 catch (Exception exception)
                 {
                     m_Logger.Error($"Can't update data for id={id}: {exception}");
+                    throw;
                 }
             }
         }
