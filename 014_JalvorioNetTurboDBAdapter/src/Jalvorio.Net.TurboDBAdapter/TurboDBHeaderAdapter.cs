@@ -103,7 +103,7 @@ namespace Jalvorio.Net.TurboDBAdapter
                     + "FROM [Header] "
                     + $"WHERE ({condition} (DLocReceiver = '**********' OR DLocReceiver = :DLoc) "
                     + " AND (DLoc <> :DLoc) AND (MinPrio >= :Prio OR MinPrio = 9) "
-                    + "AND (Id > :Id) AND (QueryFlag <> 1))";
+                    + "AND (Id > :Id) AND (QueryFlag <> 1)) ORDER BY Id";
                     if (serviceType == QueryService.TargetedRequest) command.Parameters.AddWithValue("DId", did);
                     command.Parameters.AddWithValue("DLoc", dloc);
                     command.Parameters.AddWithValue("Prio", prio);
