@@ -20,7 +20,7 @@ public class TurboDBAdapter : IDatabaseAdapter
 
     private readonly string[] m_TableNames =
         [
-            "Data", "Header", "Messages", "SysInfo"
+            "Data", "Header", "Messages", "Services", "SysInfo"
         ];
 
     /// <summary>
@@ -244,6 +244,7 @@ public class TurboDBAdapter : IDatabaseAdapter
         catch (Exception e)
         {
             m_Logger.Error($"{e}");
+            return false;
         }
 
         con.Close();
