@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -5,9 +6,12 @@ using Jalvorio.Net.Interfaces.Configuration;
 using Jalvorio.Net.Interfaces.Enums;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Primitives;
 using Xunit;
 using static Jalvorio.Net.Tests.Platform.PlatformLinuxTests;
 
@@ -100,5 +104,30 @@ public class WebHostTests(WebHost web) : IClassFixture<WebHost>
             Assert.Contains(Resources.Translations.M2mLocation, await response.Content.ReadAsStringAsync()); // the page itself
         }
         return response.StatusCode;
+    }
+}
+
+// A form or query number is bound with a decimal comma or point; one that does not parse is a model error.
+public class DoubleModelBinderTests
+{
+    [Theory]
+    [InlineData("12,5", 12.5)]
+    [InlineData("12.5", 12.5)]
+    [InlineData("1.234,5", null)]
+    [InlineData("abc", null)]
+    public async Task NumberIsBoundOrAModelErrorAdded(string value, double? expected)
+    {
+        var context = new DefaultModelBindingContext
+        {
+            ModelMetadata = new EmptyModelMetadataProvider().GetMetadataForType(typeof(double)),
+            ModelName = "lat",
+            ModelState = new ModelStateDictionary(),
+            ValueProvider = new QueryStringValueProvider(BindingSource.Query,
+                new QueryCollection(new Dictionary<string, StringValues> { ["lat"] = value }), CultureInfo.InvariantCulture)
+        };
+
+        await new Service.Model.DoubleModelBinder().BindModelAsync(context);
+
+        Assert.Equal((expected, expected == null ? 1 : 0), ((double?)context.Result.Model, context.ModelState.ErrorCount));
     }
 }

@@ -30,7 +30,15 @@ namespace Jalvorio.Net.Service.Model
             if (!string.IsNullOrEmpty(value))
             {
                 value = value.Replace(',', '.');
-                result = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
+                {
+                    modelState.TryAddModelError(
+                        modelName,
+                        metadata.ModelBindingMessageProvider.AttemptedValueIsInvalidAccessor(
+                            valueProviderResult.ToString(), metadata.GetDisplayName()));
+                    return Task.CompletedTask;
+                }
+                result = number;
             }
 
             if (result == null && !metadata.IsReferenceOrNullableType)
