@@ -22,8 +22,8 @@ public class JalvorioInfoModel : IJalvorioInfo
         this.Settings = settings;
         this.LicenseConfiguration = licenseConfiguration;
         this.State = JalvorioState.Disabled;
-        this.StateSymbol = "bi bi-check-circle";
-        this.StateStyle = CssColors.Success;
+        this.StateSymbol = "bi bi-check-circle-fill";
+        this.StateStyle = CssColors.BaseDark;
         this.SecurityInformation = KeySecurity.NoClientKey;
         this.SecurityStyle = CssColors.WelvalixLightBlue;
         this.SecuritySymbol = "bi bi-info-circle-fill";
