@@ -27,7 +27,7 @@ namespace Jalvorio.Net.Platform
             AppDir = GetAppDir();
             LogDir = GetLogDir();
             DatabaseDir = GetDatabaseDir();
-            MajorVersion = Environment.OSVersion.Version.MajorRevision;
+            MajorVersion = Environment.OSVersion.Version.Major;
         }
 
         /// <summary>
