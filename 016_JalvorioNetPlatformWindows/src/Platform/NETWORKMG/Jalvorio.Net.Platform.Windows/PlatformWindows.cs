@@ -302,7 +302,7 @@ namespace Jalvorio.Net.Platform
                     dnsHostName = dnsHostNameProperty.Value.ToString();
                 }
 
-                var defaultNamingContextProperty = rootDse.Properties["rootDomainNamingContext"];
+                var defaultNamingContextProperty = rootDse.Properties["defaultNamingContext"];
                 if (defaultNamingContextProperty.Value != null)
                 {
                     defaultNamingContext = defaultNamingContextProperty.Value.ToString();
