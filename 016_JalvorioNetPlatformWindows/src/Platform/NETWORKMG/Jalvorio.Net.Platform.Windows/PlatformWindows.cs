@@ -149,7 +149,8 @@ namespace Jalvorio.Net.Platform
             }
 
             // Check if the user is a power user or local admin
-            WindowsPrincipal wp = new WindowsPrincipal(new WindowsIdentity(token));
+            using var identity = new WindowsIdentity(token);
+            WindowsPrincipal wp = new WindowsPrincipal(identity);
             if (wp.IsInRole(WindowsBuiltInRole.PowerUser))
                 {
                             s_Logger.Debug("PowerUser");
@@ -239,7 +240,7 @@ namespace Jalvorio.Net.Platform
         {
             try
             {
-                RegistryKey localMachineSubKey = Registry.LocalMachine.OpenSubKey(path);
+                using RegistryKey localMachineSubKey = Registry.LocalMachine.OpenSubKey(path);
                 if (localMachineSubKey == null)
                 {
                     return "";
