@@ -347,12 +347,12 @@ namespace Jalvorio.Net.DataHandler
         {
             var data = $"{(login ? "+" : "-")}{loginContext.KeyUc}";
             var otherServices = contexts.ToImmutableArray();
-            var notifMessage = CreateNotifyMessage(data, transferFactory.GetDataTransferObject());
             var notifiedCount = 0;
             foreach (var otherService in otherServices)
             {
                 if (otherService.DId.IsNotificationService() && otherService.State is ServiceState.Connected or ServiceState.Waiting)
                 {
+                    var notifMessage = CreateNotifyMessage(data, transferFactory.GetDataTransferObject());
                     notifMessage.Version = otherService.Version;
                     otherService.SendQueue.Enqueue(notifMessage);
                     if (otherService.CanReceive)

@@ -218,6 +218,23 @@ public class PortalTests(PortalFixture portal)
     }
 
     [Fact]
+    public void QueuedNoticesCarryTheVersionOfTheirOwnService()
+    {
+        var contexts = new ServiceContextCollection();
+        foreach (var (did, version) in new[] { ("TEST0_NTFY", "02.00"), ("TEST1_NTFY", "01.75"), ("LOGIN0TST1", "01.75") })
+        {
+            var context = new TransferFactory().GetServiceContextObject(ServiceType.CustomerService);
+            (context.DId, context.DLoc, context.Version, context.State) = (did, "SITE000001", version, ServiceState.Waiting);
+            contexts.Update(context); // none can receive: the notices wait in their queues
+        }
+
+        var adapter = new MilanixAdapter.MilanixAdapter(new Serializer.Serializer());
+        Assert.Equal(2, ServiceNotification.SendNotification(adapter, contexts, contexts.Last(), true, new TransferFactory()));
+        Assert.Equal("02.00", contexts.First().SendQueue.Single().Version);
+        Assert.Equal("01.75", contexts.ElementAt(1).SendQueue.Single().Version);
+    }
+
+    [Fact]
     public void MessageTelegramIsStored()
     {
         using var client = new Client("MESG0TEST1", "SITE000001");
