@@ -31,7 +31,7 @@ public static class JsonReader<T> where T : class
     {
       s_Logger.Warn($"JsonReader.Read: IOException {f.Message}, retrying read in 300ms");
       Thread.Sleep(300);
-      return ReadInternal(fileName);
+      return ReadInternal(fileName) ?? ReadInternal(fileName + BackupExtension);
     }
   }
 
@@ -66,6 +66,7 @@ public static class JsonReader<T> where T : class
       {
         throw;
       }
+      return null;
     }
 
     s_Logger.Debug("JsonReader.ReadInternal " + fileName + ": empyt");

@@ -68,6 +68,23 @@ public sealed class SimpleConfigurationTests : IDisposable
         Assert.Equal("de", runtime.Language);
     }
 
+    [Fact]
+    public async Task LockedFileIsKeptAndTheBackupRead()
+    {
+        var config = new SimpleConfiguration(m_Platform);
+        Change(config, Role.MobilePassive, "de");
+        await config.SaveAsync();
+        await config.SaveAsync(); // the first save becomes settings.json.bak
+
+        var file = Path.Combine(m_Platform.AppDir, SimpleConfiguration.SettingsFileName);
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) // locked by another writer
+        {
+            Assert.Equal(Role.MobilePassive, new SimpleConfiguration(m_Platform).GetRuntimeConfiguration().Role);
+        }
+
+        Assert.True(File.Exists(file)); // not deleted as an empty one
+    }
+
     private static void Change(SimpleConfiguration config, Role role, string language)
     {
         var runtime = config.GetRuntimeConfiguration();
