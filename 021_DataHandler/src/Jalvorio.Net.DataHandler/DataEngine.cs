@@ -205,7 +205,7 @@ private void PrepareDatabase (bool forceNew = false)
 	{
 		s_Logger.Info ("Target data base " + targetFile + " exists");
 	}
-	else if (oldDbExists)
+	else if (oldDbExists && !forceNew)
 	{
 		s_Logger.Info ("Old target data base " + oldName + " exists, upgrade necessary...");
 		File.Copy (targetOldFile, targetFile, true);

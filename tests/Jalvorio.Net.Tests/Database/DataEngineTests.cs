@@ -15,8 +15,10 @@ using Xunit;
 [Collection(nameof(PortalFixture))]
 public class DataEngineTests
 {
-    [Fact]
-    public void DatabaseOfTheOldNameIsTakenOverAtStart()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // a current one that cannot be opened is kept as a backup, and the start goes on with an empty one
+    public void DatabaseOfTheOldNameIsTakenOverWhenTheCurrentOneIsMissing(bool damaged)
     {
         var dir = Directory.CreateTempSubdirectory("jv-engine").FullName;
         var platform = PortalFixture.PlatformIn(dir);
@@ -30,13 +32,15 @@ public class DataEngineTests
             var message = transferFactory.GetMessageTransferObject();
             (message.Version, message.DId, message.DLoc, message.TimeStamp, message.Severity, message.Text) = ("1", "OLDDB00001", "LOC1", DateTime.Now, MessageSeverity.Message, "kept");
             old.GetDatabaseAdapterFactory().GetMessageAdapter().Insert(message);
+            if (damaged) File.WriteAllText(Path.Combine(platform.DatabaseDir, database.DataBaseName), "damaged");
 
             var infrastructure = TestDouble.Of<IInfrastructure>(("Platform", platform), ("Settings", new SimpleRuntimeSettings()),
                 ("DomainFactory", new MilanixDomainFactory()), ("TransferFactory", transferFactory), ("JalvorioInfo", TestDouble.Of<IJalvorioInfo>()));
             _ = new DataEngine(infrastructure, new MilanixAdapter.MilanixAdapter(new Serializer.Serializer()), database, new RunTimeInfo());
 
             var messages = (TurboDBMessageAdapter)database.GetDatabaseAdapterFactory().GetMessageAdapter();
-            Assert.Equal("kept", messages.Read(message.Id)?.Text.Trim());
+            Assert.Equal(damaged ? null : "kept", messages.Read(message.Id)?.Text.Trim());
+            Assert.Equal(damaged ? 1 : 0, Directory.GetFiles(platform.DatabaseDir, "*.backup-*").Length);
             database.CloseDatabase();
         }
         finally
