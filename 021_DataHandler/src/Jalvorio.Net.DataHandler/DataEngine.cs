@@ -198,7 +198,7 @@ private void PrepareDatabase (bool forceNew = false)
 	s_Logger.Info ("DB folder: " + target);
 	s_Logger.Info ("Empty DB : " + sourceFile);
 	s_Logger.Info ("-------------------------------------");
-	string dest = targetFile + ".backup-" + DateTime.Now.ToString ("yyyy-MM-dd-hh-mm-ss");
+	string dest = targetFile + ".backup-" + DateTime.Now.ToString ("yyyy-MM-dd-HH-mm-ss");
 	bool dbExists = File.Exists (targetFile);
 	bool oldDbExists = File.Exists (targetOldFile);
 	if (dbExists && !forceNew)
