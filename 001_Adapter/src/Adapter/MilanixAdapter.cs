@@ -180,6 +180,7 @@ namespace Jalvorio.Net.MilanixAdapter
                     m_Logger.Warn($"{ex}");
                 }
             }
+            socket?.Close();
         }
 
         private void EndSend(IAsyncResult ar)

@@ -93,4 +93,17 @@ public sealed class MilanixAdapterTests : IDisposable
         m_Adapter.Send(context);
         Assert.Equal("after the message", (Receive(context) as IMilanixData)?.Data);
     }
+
+    [Fact]
+    public void SocketIsClosedWhenThePeerHasClosedFirst()
+    {
+        var context = Connected(1252);
+        m_Peer.Close();
+        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
+        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+
+        // the first sends still go out; one fails once the peer has answered with a reset, and the adapter disconnects
+        Assert.True(SpinWait.SpinUntil(() => { if (context.Socket != null) m_Adapter.Send(context, message); return context.Socket == null; }, 5000));
+        Assert.True(m_Server.SafeHandle.IsClosed);
+    }
 }
