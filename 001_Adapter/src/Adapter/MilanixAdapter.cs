@@ -91,8 +91,8 @@ namespace Jalvorio.Net.MilanixAdapter
             else
             {
                 m_Serializer.Serialize(data, context);
+                BeginSend(context);
             }
-            BeginSend(context);
         }
 
         // basic send in case an event shall send an answer
@@ -105,12 +105,13 @@ namespace Jalvorio.Net.MilanixAdapter
             if (context.SendBuffer != null)
             {
                 m_Logger.Warn($"{context} has unsent data (dto)");
+                context.SendQueue.Enqueue(dto);
             }
             else
             {
                 m_Serializer.Serialize(dto, context);
+                BeginSend(context);
             }
-            BeginSend(context);
         }
 
         private void BeginSend(IServiceContext context)

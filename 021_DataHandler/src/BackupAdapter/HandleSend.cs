@@ -411,7 +411,7 @@ namespace Jalvorio.Net.DataHandler
                     if (isQuery)
                         InternalQuery(data);
                 }
-                else if (c != null && c.State == ServiceState.onlinewithoutdata && c.CanReceive && c.SendBlobBuffer == null)
+                else if (c != null && c.State == ServiceState.onlinewithoutdata && c.CanReceive && c.SendBlobBuffer == null && c.SendBuffer == null)
                 {
                     c.IdOfLastRecordSent = id;
                     m_Logger.Trace($"{data.Context} {data.TraceKey} -> {c}: ready and online, sending data");

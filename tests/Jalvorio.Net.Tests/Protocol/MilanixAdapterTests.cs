@@ -14,7 +14,7 @@ using static SerializerTests;
 // The adapter sends over a connected socket pair on 127.0.0.1; the peer reads with its own engine.
 public sealed class MilanixAdapterTests : IDisposable
 {
-    private readonly Socket m_Peer = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
+    private readonly Socket m_Peer = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000, ReceiveBufferSize = 4096 }; // small: a few telegrams fill it
     private readonly Socket m_Server;
     private readonly MilanixAdapter.MilanixAdapter m_Adapter = new(new Serializer.Serializer());
     private readonly IProtocolEngine m_PeerEngine = Engine();
@@ -42,7 +42,8 @@ public sealed class MilanixAdapterTests : IDisposable
         return context;
     }
 
-    private IMilanixBase? Receive(IServiceContext context)
+    /// <summary>The next telegram at the peer; with a context, once the adapter has also finished sending it.</summary>
+    private IMilanixBase? Receive(IServiceContext? context)
     {
         var buffer = new byte[4096];
         m_PeerEngine.Reset();
@@ -51,7 +52,7 @@ public sealed class MilanixAdapterTests : IDisposable
             for (var got = 0; got < count;)
                 got += m_Peer.Receive(buffer, offset + got, count - got, SocketFlags.None) is > 0 and var n ? n : throw new IOException("closed");
         });
-        Assert.True(SpinWait.SpinUntil(() => context.SendBuffer == null, 5000)); // EndSend has run
+        Assert.True(context == null || SpinWait.SpinUntil(() => context.SendBuffer == null, 5000)); // EndSend has run
         return decoded;
     }
 
@@ -92,6 +93,39 @@ public sealed class MilanixAdapterTests : IDisposable
         context.SendQueue.Enqueue(Dto("after the message"));
         m_Adapter.Send(context);
         Assert.Equal("after the message", (Receive(context) as IMilanixData)?.Data);
+    }
+
+    [Theory, InlineData(true), InlineData(false)]
+    public void ASendWhileATelegramIsStillGoingOutNeitherRepeatsItNorLosesATransferObject(bool transferObject)
+    {
+        var context = Connected(1252);
+        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
+        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+        var sent = 0;
+        do // messages until the peer, which reads nothing yet, holds so many that the last one is still going out
+        {
+            m_Adapter.Send(context, message);
+            sent++;
+        } while (SpinWait.SpinUntil(() => context.SendBuffer == null, 200));
+
+        if (transferObject)
+        {
+            m_Adapter.Send(context, Dto("second"));
+        }
+        else
+        {
+            m_Adapter.Send(context, message);
+            context.SendQueue.Enqueue(Dto("second"));
+        }
+
+        for (var i = 0; i < sent; i++)
+        {
+            Assert.Equal(7, (Receive(null) as IMilanixMessage)?.Number);
+        }
+
+        Assert.True(SpinWait.SpinUntil(() => context.SendBuffer == null, 5000));
+        m_Adapter.Send(context);
+        Assert.Equal("second", (Receive(context) as IMilanixData)?.Data);
     }
 
     [Fact]
