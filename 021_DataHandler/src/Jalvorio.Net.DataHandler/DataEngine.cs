@@ -198,14 +198,14 @@ private void PrepareDatabase (bool forceNew = false)
 	s_Logger.Info ("DB folder: " + target);
 	s_Logger.Info ("Empty DB : " + sourceFile);
 	s_Logger.Info ("-------------------------------------");
-	string dest = targetFile + ".backup-" + DateTime.Now.ToString ("yyyy-MM-dd-hh-mm-ss");
+	string dest = targetFile + ".backup-" + DateTime.Now.ToString ("yyyy-MM-dd-HH-mm-ss");
 	bool dbExists = File.Exists (targetFile);
 	bool oldDbExists = File.Exists (targetOldFile);
 	if (dbExists && !forceNew)
 	{
 		s_Logger.Info ("Target data base " + targetFile + " exists");
 	}
-	else if (oldDbExists)
+	else if (oldDbExists && !forceNew)
 	{
 		s_Logger.Info ("Old target data base " + oldName + " exists, upgrade necessary...");
 		File.Copy (targetOldFile, targetFile, true);
