@@ -41,7 +41,10 @@ public class BasicAuthenticationHandler : AuthenticationHandler<AuthenticationSc
             return AuthenticateResult.NoResult();
         }
 
-        var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Parameter)).Split(':', 2);
+        var decoded = new byte[header.Parameter.Length];
+        var credentials = Convert.TryFromBase64String(header.Parameter, decoded, out var length)
+            ? Encoding.UTF8.GetString(decoded, 0, length).Split(':', 2)
+            : [];
         if (credentials.Length != 2)
         {
             return AuthenticateResult.Fail("Invalid Basic credentials");
