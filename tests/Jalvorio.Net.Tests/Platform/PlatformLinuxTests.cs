@@ -33,6 +33,34 @@ public class PlatformLinuxTests
     }
 
     [Fact]
+    public async Task RefusesAnExpiredAccountAndKnowsAnAdminWhileTheAccountsAreReread()
+    {
+        var user = "jvtest" + Guid.NewGuid().ToString("N")[..8];
+        const string password = "S3cret!pw";
+        Run("groupadd", null, "-f", "sudo");
+        Run("useradd", null, "-M", "-G", "sudo", user);
+        try
+        {
+            Run("chpasswd", $"{user}:{password}\n");
+            var platform = new PlatformLinux(userMode: true);
+            Assert.Equal(LoginResult.Success, await platform.AuthenticateUserAsync(user, password, "", out _));
+
+            // logins of an unknown name reread the account files meanwhile
+            var end = DateTime.UtcNow.AddSeconds(1);
+            using var rereading = Task.Run(() => { while (DateTime.UtcNow < end) platform.AuthenticateUserAsync("jvnouser", "", "", out _); });
+            while (DateTime.UtcNow < end)
+                Assert.True(platform.IsAdminUser(user, 0));
+
+            Run("usermod", null, "--expiredate", "1970-01-02", user);
+            Assert.Equal(LoginResult.Failed, await new PlatformLinux(userMode: true).AuthenticateUserAsync(user, password, "", out _));
+        }
+        finally
+        {
+            Run("userdel", null, user);
+        }
+    }
+
+    [Fact]
     public void FriendlyOsNameIsThePrettyNameOfOsRelease()
     {
         var line = File.ReadLines("/etc/os-release").First(l => l.StartsWith("PRETTY_NAME="));
@@ -63,6 +91,7 @@ public class PlatformLinuxTests
     [InlineData("jv:$y$j9T$salt$hash:20000:0:99999:7:::", "$y$j9T$salt$hash", false)]
     [InlineData("jv:!:20000:0:99999:7:::", "!", true)]
     [InlineData("jv:$6$salt$hash:20000:0:99999:7::1:", "$6$salt$hash", true)]
+    [InlineData("jv:$6$salt$hash:20000:0:99999:7::99999:", "$6$salt$hash", false)] // expires in 2243
     public void ShadowLine(string line, string pwd, bool disabled)
     {
         var s = new ShadowParser(line);

@@ -29,7 +29,7 @@ public class ShadowParser
         // A reserved field (flag): this field is reserved for future use
         **/
 
-        if (fields.Length >= 8 && !string.IsNullOrEmpty(fields[7]))
+        if (fields.Length >= 8 && long.TryParse(fields[7], out long expire) && expire <= (DateTime.UtcNow - DateTime.UnixEpoch).Days)
         {
             IsDisabled = true;
         }

@@ -34,6 +34,7 @@ public class UserManager
 
     public bool IsAdminUser(string userName)
     {
+        using var _ = s_Guard.EnterScope();
         bool isAdmin = false;
 
         if (m_Users.TryGetValue(userName, out PasswdParser? value))
@@ -47,6 +48,7 @@ public class UserManager
 
     public LoginResult ValidateUser(string user, string pwd)
     {
+        using var _ = s_Guard.EnterScope();
         if (!m_Shadow.ContainsKey(user))
         {
             s_Logger.Debug(user + " not found, rereading...");
@@ -55,6 +57,12 @@ public class UserManager
 
         if (m_Shadow.TryGetValue(user, out ShadowParser? shadow))
         {
+            if (shadow.IsDisabled)
+            {
+                s_Logger.Debug(user + " is disabled, failed!");
+                return LoginResult.Failed;
+            }
+
             try
             {
                 string? hash = Marshal.PtrToStringAnsi(crypt(pwd, shadow.Pwd));
