@@ -20,8 +20,8 @@ public class PasswdParser
         if (fields.Length >= 5)
         {
             UserName = fields[0];
-            UserId = int.Parse(fields[2]);
-            GroupId = int.Parse(fields[3]);
+            UserId = int.TryParse(fields[2], out int userId) ? userId : -1;
+            GroupId = int.TryParse(fields[3], out int groupId) ? groupId : -1;
             UserInfo = fields[4];
 
             UserInfo = UserInfo.Replace(",,,", "");

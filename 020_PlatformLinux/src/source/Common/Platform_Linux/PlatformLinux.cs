@@ -84,7 +84,7 @@ public class PlatformLinux : ISystemPlatform
                 string t = "+%T -s \"" + date.ToString("HH:mm:ss") + "\"";
 
                 s_Logger.Debug("PlatformLinux.SetDate: " + s);
-                var p1 = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "date", ArgumentList = { "+%Y%m%d", "-s", date.ToString("yyyyMMdd") } });
+                using var p1 = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "date", ArgumentList = { "+%Y%m%d", "-s", date.ToString("yyyyMMdd") } });
                 if (p1 != null)
                 {
                     bool r = p1.WaitForExit(2000);
@@ -92,7 +92,7 @@ public class PlatformLinux : ISystemPlatform
                 }
 
                 s_Logger.Debug("PlatformLinux.SetDate: " + t);
-                var p2 = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "date", ArgumentList = { "+%T", "-s", date.ToString("HH:mm:ss") } });
+                using var p2 = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "date", ArgumentList = { "+%T", "-s", date.ToString("HH:mm:ss") } });
                 if (p2 != null)
                 {
                     bool r = p2.WaitForExit(2000);
