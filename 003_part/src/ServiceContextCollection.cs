@@ -60,6 +60,16 @@ public sealed class ServiceContextCollection() : KeyedCollection<string, IServic
         return base.Contains(key.ToUpper());
     }
 
+    /// <summary>
+    /// Hides <see cref="Collection{T}.Add(T)"/>, so that the index at the end is taken under the lock.
+    /// </summary>
+    /// <param name="context"><see cref="IServiceContext"/></param>
+    public new void Add(IServiceContext context)
+    {
+        using var guard = m_Guard.EnterScope();
+        base.Add(context);
+    }
+
     public bool Update(IServiceContext context)
     {
         using var guard = m_Guard.EnterScope();

@@ -5,6 +5,7 @@ using Jalvorio.Net.DomainCollections;
 using Jalvorio.Net.DomainObjects;
 using Jalvorio.Net.Interfaces.Database;
 using Jalvorio.Net.Interfaces.Enums;
+using Jalvorio.Net.InputQueue;
 using Xunit;
 
 public class CollectionTests
@@ -64,6 +65,34 @@ public class CollectionTests
 
         Assert.Equal(new[] { first, second }, snapshot);
         Assert.Equal(new[] { second }, collection.ToImmutableArray());
+    }
+
+    [Fact]
+    public void ContextsAddedAndRemovedOnSeveralThreadsAtOnceAreKeptInStep()
+    {
+        var collection = new ServiceContextCollection();
+        Parallel.For(0, 4, thread =>
+        {
+            for (var i = 0; i < 20000; i++)
+            {
+                var context = Context($"T{thread}", $"L{i}");
+                collection.Add(context);
+                Assert.True(collection.Remove(context.Key));
+            }
+        });
+
+        Assert.Empty(collection);
+    }
+
+    [Fact]
+    public async Task DequeueWaitingOnAnEmptyQueueReturnsDefaultWhenTheQueueIsClosed()
+    {
+        var queue = new InputQueue2<string>();
+        var waiting = Task.Run(queue.Dequeue);
+        await Task.Delay(200);
+
+        queue.CloseQueue();
+        Assert.Null(await waiting);
     }
 
     [Fact]

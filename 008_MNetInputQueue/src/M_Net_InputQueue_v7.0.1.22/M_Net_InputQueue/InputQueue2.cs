@@ -14,19 +14,23 @@ public class InputQueue2<T> : IInputQueue<T>, IReadyQueue<T>
 
     public void CloseQueue()
     {
-        m_BlockingCollection.CompleteAdding();
+        lock (m_BlockingCollection)
+            m_BlockingCollection.CompleteAdding();
     }
 
     public T? Dequeue()
     {
-        return m_BlockingCollection.IsAddingCompleted ? default : m_BlockingCollection.Take();
+        return !m_BlockingCollection.IsAddingCompleted && m_BlockingCollection.TryTake(out T? data, Timeout.Infinite) ? data : default;
     }
 
     public void Enqueue(T data)
     {
-        if (!m_BlockingCollection.IsAddingCompleted)
+        lock (m_BlockingCollection)
         {
-            m_BlockingCollection.Add(data);
+            if (!m_BlockingCollection.IsAddingCompleted)
+            {
+                m_BlockingCollection.Add(data);
+            }
         }
     }
 
