@@ -588,6 +588,7 @@ public class BroadcastLogic : IBroadcastLogic
         {
             if (Enabled)
             {
+                using var guard = m_Guard.EnterScope();
                 var waitCycle = Interlocked.Increment(ref m_WaitCycleOnStart);
                 s_Logger.Trace($"BroadcastLogic.SendRequestTimerElapsed: Sending request in cycle {waitCycle} to detect other network manager(s)");
 
@@ -728,6 +729,7 @@ public class BroadcastLogic : IBroadcastLogic
     private void WaitForResponseTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
     {
         m_WaitForResponseFromOtherJalvorioTimer?.Stop();
+        using var guard = m_Guard.EnterScope();
         var waitCycle = Interlocked.Read(ref m_WaitCycleOnStart);
         long noResponse = Interlocked.Increment(ref m_NoResponseCount);
 

@@ -56,6 +56,30 @@ public class BroadcastLogicTests
     }
 }
 
+public class BroadcastLogicTimerTests
+{
+    [Fact]
+    public void TimersWaitWhileADatagramIsHandled()
+    {
+        var stateChanged = new ManualResetEventSlim();
+        var seen = new List<(int Requests, bool StateChanged)>();
+        LogicSetup? setup = null;
+        setup = new LogicSetup(() => // the host name of a new instance is looked up while its datagram is handled
+        {
+            int requests = setup!.Adapter.Requests;
+            stateChanged.Wait(6500);
+            seen.Add((setup.Adapter.Requests - requests, stateChanged.IsSet));
+        });
+        setup.Logic.StateChanged += (_, _) => stateChanged.Set();
+
+        Until(() => setup.Adapter.Requests == 1, 10);
+        setup.Receive("AWN-REQUEST from Jalvorio.Net 5a0c7f3e-8d1b-4c2a-9e6f-1b2c3d4e5f60 3.1.4.1 >1<", BroadcastLogicTests.OtherHost); // the next request falls in here
+        Until(() => setup.Adapter.Requests == 2, 10);
+        setup.Receive("AWN-REQUEST from Jalvorio.Net 6b1d8a4f-9e2c-4d3b-8f7a-2c3d4e5f6a71 3.1.4.1 >1<", "203.0.113.10"); // the end of the second wait falls in here: alone it turns active
+        Assert.Equal([(0, false), (0, false)], seen);
+    }
+}
+
 public class BroadcastLogicTimeoutTests
 {
     [Fact]
@@ -75,11 +99,11 @@ internal sealed class LogicSetup
     private readonly JalvorioDataCollection m_Collection = new();
     private readonly Socket m_Receiver = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-    internal LogicSetup()
+    internal LogicSetup(Action? resolving = null)
     {
         var factory = new MilanixDomainFactory();
         m_Collection.Add(factory.GetJalvorioInternalData(string.Empty, null, "this host", true));
-        Logic = new BroadcastLogic(factory, Adapter, new NoPlatform(), TestDouble.Of<ILicenseInformation>() /* unlicensed */, new NetworkInfo.NetworkInfo(),
+        Logic = new BroadcastLogic(factory, Adapter, new NoPlatform(resolving), TestDouble.Of<ILicenseInformation>() /* unlicensed */, new NetworkInfo.NetworkInfo(),
                                    m_Collection, new SimpleRuntimeSettings()) { Enabled = true };
     }
 
@@ -95,12 +119,13 @@ internal sealed class LogicSetup
         internal List<(string Response, IPEndPoint To)> Answers { get; } = [];
         public event EventHandler<ReceiveEventArgs> DataReceived { add { } remove { } }
         public bool Enabled { get; set; }
-        public void SendBroadcastRequest() { }
+        internal int Requests;
+        public void SendBroadcastRequest() => Interlocked.Increment(ref Requests);
         public void SendUnicastResponse(string response, IPEndPoint ep, Socket s) => Answers.Add((response, ep));
     }
 
     // BroadcastLogic asks the platform only for host names (GetNameFromIp) and falls back to the address when it throws
-    private sealed class NoPlatform : ISystemPlatform
+    private sealed class NoPlatform(Action? resolving) : ISystemPlatform
     {
         public string AppDir => throw new NotSupportedException();
         public string DatabaseDir => throw new NotSupportedException();
@@ -112,7 +137,11 @@ internal sealed class LogicSetup
         public Task<LoginResult> AuthenticateUserAsync(string user, string password, string oneTimeCode, out nint token) => throw new NotSupportedException();
         public void FreeUserToken(nint token) => throw new NotSupportedException();
         public string GetFriendlyOsName() => throw new NotSupportedException();
-        public string GetNameFromIp(string ip) => throw new NotSupportedException();
+        public string GetNameFromIp(string ip)
+        {
+            resolving?.Invoke();
+            throw new NotSupportedException();
+        }
         public string GetRunTimeInfo() => throw new NotSupportedException();
         public bool IsAdminUser(string user, nint token) => throw new NotSupportedException();
         public bool SetDate(DateTime date) => throw new NotSupportedException();
