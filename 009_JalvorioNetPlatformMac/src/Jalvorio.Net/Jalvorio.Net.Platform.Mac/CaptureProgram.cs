@@ -36,7 +36,7 @@ namespace Jalvorio.Net.Platform
             s_Logger.Trace("******** CaptureProgram.Run {0} {1} ********", m_ExePath, m_Parameters);
             try
             {
-                var process = new Process();
+                using var process = new Process();
                 var startInfo = new ProcessStartInfo(m_ExePath)
                 {
                     Arguments = m_Parameters,

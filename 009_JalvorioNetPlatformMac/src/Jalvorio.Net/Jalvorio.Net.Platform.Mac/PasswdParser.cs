@@ -9,8 +9,8 @@ public class PasswdParser
         if (slice.Length >= 5)
         {
             UserName = slice[0];
-            UserId = int.Parse(slice[2]);
-            GroupId = int.Parse(slice[3]);
+            UserId = int.TryParse(slice[2], out var userId) ? userId : -1;
+            GroupId = int.TryParse(slice[3], out var groupId) ? groupId : -1;
             UserInfo = slice[4]; //fullname, room, workphone, homephone, other
             UserInfo = UserInfo.Replace(",,,", "");
             IsValid = UserId >= 0;

@@ -191,7 +191,10 @@ namespace Jalvorio.Net.Platform
                     {
                         var shadowParser = new ShadowParser(s);
                         s_Logger.Trace("UserManager.ParseShadow: " + shadowParser.UserName);
-                        m_Shadow.Add(shadowParser.UserName, shadowParser);
+                        if (shadowParser.UserName != null)
+                        {
+                            m_Shadow.Add(shadowParser.UserName, shadowParser);
+                        }
                     }
                 }
             }
@@ -213,7 +216,7 @@ namespace Jalvorio.Net.Platform
             }
         }
 
-        [DllImport("libcrypt.so.1", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, EntryPoint = "crypt")]
+        [DllImport("/usr/lib/libSystem.dylib", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, EntryPoint = "crypt")]
         private static extern IntPtr crypt(string key, string salt);
     }
 }
