@@ -14,8 +14,8 @@ public class PasswdParser
         if (tokens.Length >= 5)
         {
             UserName = tokens[0];
-            UserId = int.Parse(tokens[2]);
-            GroupId = int.Parse(tokens[3]);
+            UserId = int.TryParse(tokens[2], out int userId) ? userId : -1;
+            GroupId = int.TryParse(tokens[3], out int groupId) ? groupId : -1;
             UserInfo = tokens[4];
             UserInfo = UserInfo.Replace(",,,", "");
             IsValid = UserId >= 0;
