@@ -42,6 +42,13 @@ public sealed class MilanixAdapterTests : IDisposable
         return context;
     }
 
+    private static IMilanixMessage Message()
+    {
+        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
+        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+        return message;
+    }
+
     /// <summary>The next telegram at the peer; with a context, once the adapter has also finished sending it.</summary>
     private IMilanixBase? Receive(IServiceContext? context)
     {
@@ -83,8 +90,7 @@ public sealed class MilanixAdapterTests : IDisposable
     public void AfterAMessageTheNextTelegramGoesOutWithoutReady(int codePage)
     {
         var context = Connected(codePage);
-        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
-        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+        var message = Message();
 
         m_Adapter.Send(context, message);
         Assert.Equal(7, (Receive(context) as IMilanixMessage)?.Number);
@@ -99,8 +105,7 @@ public sealed class MilanixAdapterTests : IDisposable
     public void ASendWhileATelegramIsStillGoingOutNeitherRepeatsItNorLosesATransferObject(bool transferObject)
     {
         var context = Connected(1252);
-        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
-        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+        var message = Message();
         var sent = 0;
         do // messages until the peer, which reads nothing yet, holds so many that the last one is still going out
         {
@@ -133,8 +138,7 @@ public sealed class MilanixAdapterTests : IDisposable
     {
         var context = Connected(1252);
         m_Peer.Close();
-        var message = new MilanixDomainFactory().GetMessage(7, MessageSeverity.EndOfMessage);
-        (message.Header.DId, message.Header.DLoc) = ("ACME0TOOL1", "WORKSHOP01");
+        var message = Message();
 
         // the first sends still go out; one fails once the peer has answered with a reset, and the adapter disconnects
         Assert.True(SpinWait.SpinUntil(() => { if (context.Socket != null) m_Adapter.Send(context, message); return context.Socket == null; }, 5000));
