@@ -1,5 +1,5 @@
 // Stand-in for GeolocationPosition of the NuGet package Blazor.Geolocation (not served here),
-// written from its caller in this project (013_backend M2mLocation.razor.cs).
+// written from its caller in this project (Jalvorio.Net.Service M2mLocation.razor.cs).
 namespace Microsoft.JSInterop;
 
 /// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for the geolocation service of the NuGet package Blazor.Geolocation (not served here),
-// written from its caller in this project (013_backend M2mLocation.razor.cs). Register it scoped, beside IJSRuntime.
+// written from its caller in this project (Jalvorio.Net.Service M2mLocation.razor.cs). Register it scoped, beside IJSRuntime.
 namespace Microsoft.JSInterop;
 
 public class GeolocationService : IGeolocationService

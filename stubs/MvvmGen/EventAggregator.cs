@@ -1,5 +1,5 @@
 // Stand-in for MvvmGen.Events.EventAggregator of the NuGet package MvvmGen (not served here),
-// written from its callers in this project (013_backend). Delivers synchronously on the publisher's thread.
+// written from its callers in this project (Jalvorio.Net.Service). Delivers synchronously on the publisher's thread.
 namespace MvvmGen.Events;
 
 public class EventAggregator : IEventAggregator

@@ -1,5 +1,5 @@
 // Stand-in for MvvmGen.Events.IEventAggregator of the NuGet package MvvmGen (not served here),
-// written from its callers in this project (013_backend UtilisationMonitor, StatusNetmans, StatusUtilisation).
+// written from its callers in this project (Jalvorio.Net.Service UtilisationMonitor, StatusNetmans, StatusUtilisation).
 namespace MvvmGen.Events;
 
 /// <summary>
