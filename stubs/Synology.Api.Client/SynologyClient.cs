@@ -1,5 +1,5 @@
 // Stand-in for SynologyClient of the NuGet package Synology.Api.Client (not served here), written from its callers
-// in this project (023 SynoUserManager.cs, Net.Interfaces/Platforms/Synology/UserManager.cs): only the DSM login.
+// in this project (Jalvorio.Net.Platform.Synology SynoUserManager.cs, UserManager.cs): only the DSM login.
 using System.Text.Json;
 using Synology.Api.Client.Exceptions;
 

@@ -1,5 +1,5 @@
 // Stand-in for SynologyApiException of the NuGet package Synology.Api.Client (not served here),
-// written from its callers in this project (023 SynoUserManager.cs, Net.Interfaces/Platforms/Synology/UserManager.cs).
+// written from its callers in this project (Jalvorio.Net.Platform.Synology SynoUserManager.cs, UserManager.cs).
 namespace Synology.Api.Client.Exceptions;
 
 /// <summary>
