@@ -57,7 +57,7 @@ public class EnumWireTests
         RoundTrip(seq, sequence, seq.ToBlobSequence(), sequence.ToAwnString());
     }
 
-    // 015's setters throw for a char outside these sets (and with them every protocol engine)
+    // the domain objects' setters throw for a char outside these sets (and with them every protocol engine)
     [Theory]
     [InlineData(typeof(HeaderId), "LSREB")]
     [InlineData(typeof(LoginAction), "CDIQV")]

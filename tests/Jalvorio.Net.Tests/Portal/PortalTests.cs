@@ -326,7 +326,7 @@ public sealed class Client(string did, string dloc) : IDisposable
 }
 
 /// <summary>
-/// A stand-in for an interface whose class is not built here (013's infrastructure, info and licence, 007's broadcast
+/// A stand-in for an interface whose class is not built here (the service's infrastructure, info and licence, the broadcast
 /// logic): properties return what was set, everything else does nothing.
 /// </summary>
 public class TestDouble : DispatchProxy
