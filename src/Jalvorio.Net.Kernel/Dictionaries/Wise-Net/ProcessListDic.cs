@@ -1,6 +1,0 @@
-namespace Jalvorio.Dictionaries
-{
-    internal partial class ProcessListDic
-    {
-    }
-}
