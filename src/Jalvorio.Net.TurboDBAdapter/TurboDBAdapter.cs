@@ -234,9 +234,9 @@ public class TurboDBAdapter : IDatabaseAdapter
                 if (dbTable.StartsWith("~"))
                 {
                     m_Logger.Info("Drop table [" + dbTable + "]");
-                    using var commandRdp = con.CreateCommand();
-                    commandRdp.CommandText = "DROP TABLE [" + dbTable + "]";
-                    int res = commandRdp.ExecuteNonQuery();
+                    using var command = con.CreateCommand();
+                    command.CommandText = "DROP TABLE [" + dbTable + "]";
+                    int res = command.ExecuteNonQuery();
                     m_Logger.Info($"Drop table [{dbTable}] returned {res}");
                 }
             }
@@ -415,25 +415,25 @@ public class TurboDBAdapter : IDatabaseAdapter
     private long GetDataTableCount(TurboDBConnection con)
     {
         // get number of records in data table
-        using var commandRdp = con.CreateCommand();
-        commandRdp.CommandText = "SELECT COUNT(*) FROM [Data]";
-        return (long)commandRdp.ExecuteScalar();
+        using var command = con.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM [Data]";
+        return (long)command.ExecuteScalar();
     }
 
     private long GetHeaderTableCount(TurboDBConnection con)
     {
         // get number of records in header table
-        using var commandRdp = con.CreateCommand();
-        commandRdp.CommandText = "SELECT COUNT(*) FROM [Header]";
-        return (long)commandRdp.ExecuteScalar();
+        using var command = con.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM [Header]";
+        return (long)command.ExecuteScalar();
     }
 
     private long GetServiceTableCount(TurboDBConnection con)
     {
         // get number of records in services table
-        using var commandRdp = con.CreateCommand();
-        commandRdp.CommandText = "SELECT COUNT(*) FROM [Services]";
-        return (long)commandRdp.ExecuteScalar();
+        using var command = con.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM [Services]";
+        return (long)command.ExecuteScalar();
     }
 
     private int PercentageOfRemovedRecords()
