@@ -63,7 +63,7 @@ public class TurboDBContextAdapter : IDbContextAdapter
         using (TurboDBConnection connection = new(m_DatabaseAdapter.ConnectionString))
         {
             connection.Open();
-            IServiceContext? context = null; ;
+            IServiceContext? context = null;
             using TurboDBCommand cmd = connection.CreateCommand();
             cmd.CommandText = "SELECT * FROM [Services] WHERE (DId = :DId AND UPPER(DLoc) = UPPER(:DLoc))";
             cmd.Parameters.AddWithValue("DId", did);

@@ -737,9 +737,9 @@ public class TurboDBDataAdapter : IDbDataAdapter
             {
                 try
                 {
-                    long lenght = reader.GetBytes(2, 0, null, 0, length);
-                    byte[] data = new byte[lenght];
-                    reader.GetBytes(2, 0, data, 0, (int)lenght);
+                    long byteLength = reader.GetBytes(2, 0, null, 0, length);
+                    byte[] data = new byte[byteLength];
+                    reader.GetBytes(2, 0, data, 0, (int)byteLength);
                     string result = System.Text.Encoding.Unicode.GetString(data);
 
                     using var command1 = con.CreateCommand();
