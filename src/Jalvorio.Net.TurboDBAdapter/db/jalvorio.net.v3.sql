@@ -1,5 +1,5 @@
 -- The empty Jalvorio.Net database (jalvorio.net.v3.tdbd) for the TurboDB stand-in (stubs/Dataweb.TurboDBManaged, SQLite).
--- Columns in the order that 014's readers use (SELECT * on Messages and Services).
+-- Columns in the order that the adapters' readers use (SELECT * on Messages and Services).
 -- Dates are TEXT as Microsoft.Data.Sqlite writes them (yyyy-MM-dd HH:mm:ss.FFFFFFF), booleans INTEGER 0/1.
 -- Remake: rm -f jalvorio.net.v3.tdbd && sqlite3 jalvorio.net.v3.tdbd < jalvorio.net.v3.sql
 
