@@ -215,9 +215,9 @@ namespace Jalvorio.Net.DataHandler
             {
                 dateTime = ready.SincePointInTime;
             }
-            else if (baseData is IMilanixLogin log)
+            else if (baseData is IMilanixLogin login)
             {
-                dateTime = log.SincePointInTime;
+                dateTime = login.SincePointInTime;
             }
             else
             {
