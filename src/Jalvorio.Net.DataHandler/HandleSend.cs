@@ -202,8 +202,8 @@ namespace Jalvorio.Net.DataHandler
 
         private void HandleNewPublicKey(IMilanixData data, bool isInsert)
         {
-            JalvorioPrivateKeyHandler npkh = new JalvorioPrivateKeyHandler(m_Infrastructure);
-            string privateKey = npkh.GetJalvorioPrivateKeyPem();
+            JalvorioPrivateKeyHandler jalvorioKeyHandler = new JalvorioPrivateKeyHandler(m_Infrastructure);
+            string privateKey = jalvorioKeyHandler.GetJalvorioPrivateKeyPem();
             if (!string.IsNullOrEmpty(privateKey))
             {
                 if (data.BlobData != null || !string.IsNullOrWhiteSpace(data.Data))
@@ -246,12 +246,12 @@ namespace Jalvorio.Net.DataHandler
 
             m_Logger.Info($"Operation={data.Operation}, Reference={data.Reference.Id}, Priority={data.Context.DPrio}");
             
-            JalvorioPrivateKeyHandler npkh = new JalvorioPrivateKeyHandler(m_Infrastructure);
+            JalvorioPrivateKeyHandler jalvorioKeyHandler = new JalvorioPrivateKeyHandler(m_Infrastructure);
             if (data.Operation == Operation.Query)
             {
-                if (npkh.PrivateKeyExists())
+                if (jalvorioKeyHandler.PrivateKeyExists())
                 {
-                    data.Header.TimeStamp = npkh.GetPrivateKeyLastModifiedDate();//Force timeStamp of signature to be of key modified time.
+                    data.Header.TimeStamp = jalvorioKeyHandler.GetPrivateKeyLastModifiedDate();//Force timeStamp of signature to be of key modified time.
                     SendPrivateKeyExists(data);
                 }
                 else
@@ -261,11 +261,11 @@ namespace Jalvorio.Net.DataHandler
             {
                 if (data.BlobData != null || !string.IsNullOrWhiteSpace(data.Data))
                 {
-                    if (!npkh.PrivateKeyExists())
+                    if (!jalvorioKeyHandler.PrivateKeyExists())
                     {
                         string privateKeyToStore = data.DataType == DataType.Text ? data.Data : System.Text.Encoding.ASCII.GetString(data.BlobData);
                         if (privateKeyToStore != null)
-                            npkh.StorePrivateKey(privateKeyToStore);
+                            jalvorioKeyHandler.StorePrivateKey(privateKeyToStore);
                         else
                             m_Logger.Error("Private key is null or empty, cannot store!");
                     }
@@ -281,8 +281,8 @@ namespace Jalvorio.Net.DataHandler
 
         private void HandlePublicKeyQuery(IMilanixData data)
         {
-            JalvorioPrivateKeyHandler npkh = new JalvorioPrivateKeyHandler(m_Infrastructure);
-            string privateKey = npkh.GetJalvorioPrivateKeyPem();
+            JalvorioPrivateKeyHandler jalvorioKeyHandler = new JalvorioPrivateKeyHandler(m_Infrastructure);
+            string privateKey = jalvorioKeyHandler.GetJalvorioPrivateKeyPem();
             if (!string.IsNullOrEmpty(privateKey))
             {
                 M2MPublicKeyHandler m2mpkh = new M2MPublicKeyHandler(m_Infrastructure);
