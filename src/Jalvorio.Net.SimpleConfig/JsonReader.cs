@@ -27,9 +27,9 @@ public static class JsonReader<T> where T : class
     {
       return ReadInternal(fileName + BackupExtension);
     }
-    catch(IOException f)
+    catch(IOException e)
     {
-      s_Logger.Warn($"JsonReader.Read: IOException {f.Message}, retrying read in 300ms");
+      s_Logger.Warn($"JsonReader.Read: IOException {e.Message}, retrying read in 300ms");
       Thread.Sleep(300);
       return ReadInternal(fileName) ?? ReadInternal(fileName + BackupExtension);
     }
