@@ -116,7 +116,7 @@ public class Startup
         }
         else if (OperatingSystem.IsLinux())
         {
-            if (IsDms())
+            if (IsDsm())
             {
                 Console.WriteLine("Synology DSM");
                 services.AddSingleton<ISystemPlatform>(new PlatformSynology(GetUserMode()));
@@ -184,11 +184,9 @@ public class Startup
         services.AddSingleton<JalvorioCore>();
     }
 
-    private bool IsDms()
+    private bool IsDsm()
     {
-        var dsm = Directory.Exists("/usr/syno");
-        
-        return dsm;
+        return Directory.Exists("/usr/syno");
     }
     
     private bool GetUserMode()
