@@ -22,7 +22,7 @@ public static class PacketSizes
 	/// <summary>
 	/// Total byte size for V2A messages
 	/// </summary>
-	public const int TotalSize2A1 = 2048;
+	public const int TotalSizeV2A = 2048;
 	/// <summary>
 	/// Total byte size for V2U messages
 	/// </summary>
@@ -70,9 +70,9 @@ public static class ProtocolSizes
 	public const int BlobSizeV1 = PacketSizes.TotalSizeV1 - HeaderSize - BlobHeaderSize;
 
 	/// <summary>
-	/// Size in bytes of the blob for <see cref="PacketSizes.TotalSize2A1">V2A</see>
+	/// Size in bytes of the blob for <see cref="PacketSizes.TotalSizeV2A">V2A</see>
 	/// </summary>
-	public const int BlobSizeV2A = PacketSizes.TotalSize2A1 - HeaderSize - BlobHeaderSize;
+	public const int BlobSizeV2A = PacketSizes.TotalSizeV2A - HeaderSize - BlobHeaderSize;
 	/// <summary>
 	/// Size in bytes of the blob for <see cref="PacketSizes.TotalSizeV2U">V2U</see>
 	/// </summary>
