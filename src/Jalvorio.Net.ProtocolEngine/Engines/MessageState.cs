@@ -59,7 +59,7 @@ public class MessageState : ProtocolStateBase, IProtocolState
 		try
 		{
 			m_Message.Number =
-				ByteToString.GetString(m_EngineReference.Encoding, buffer, 4 * 10 * m_EngineReference.CharSize,
+				ByteToString.GetString(m_EngineReference.Encoding, buffer, 40 * m_EngineReference.CharSize,
 					4 * m_EngineReference.CharSize)
 					.ToInt(true);
 		}
@@ -73,8 +73,8 @@ public class MessageState : ProtocolStateBase, IProtocolState
 		try
 		{
 			m_Message.Severity =
-				(MessageSeverity)(int)m_EngineReference.Encoding.GetChars(buffer,
-					4 * 11 * m_EngineReference.CharSize, m_EngineReference.CharSize)[0];
+				(MessageSeverity)m_EngineReference.Encoding.GetChars(buffer,
+					44 * m_EngineReference.CharSize, m_EngineReference.CharSize)[0];
 		}
 		catch (Exception exc)
 		{
@@ -86,7 +86,7 @@ public class MessageState : ProtocolStateBase, IProtocolState
 		try
 		{
 			m_Message.Message = ByteToString.GetString(m_EngineReference.Encoding, buffer,
-				4 * 11 * m_EngineReference.CharSize + 1 * m_EngineReference.CharSize, 80 * m_EngineReference.CharSize);
+				45 * m_EngineReference.CharSize, 80 * m_EngineReference.CharSize);
 			NumberOfCharsToRead = 0;
 			errorState = 0;
 		}

@@ -8,7 +8,7 @@ namespace Jalvorio.Net.ProtocolEngine;
 /// <inheritdoc />
 public class ReadyState : ProtocolStateBase, IProtocolState
 {
-	private const int ReadyLength = 3 + 8 + 4;
+	private const int ReadyLength = 1 + 14;
 	private IMilanixReady m_Ready;
 
 	/// <inheritdoc />

@@ -85,7 +85,7 @@ public class HeaderState : ProtocolStateBase, IProtocolState
         var result = 0;
         try
         {
-            header.Id = (HeaderId)(int)m_EngineReference.Encoding.GetChars(buffer, 0, m_EngineReference.CharSize)[0];
+            header.Id = (HeaderId)m_EngineReference.Encoding.GetChars(buffer, 0, m_EngineReference.CharSize)[0];
         }
         catch (Exception ex)
         {

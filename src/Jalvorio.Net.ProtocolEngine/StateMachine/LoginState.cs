@@ -23,7 +23,7 @@ public class LoginState : ProtocolStateBase, IProtocolState
 
     public int Decode(byte[] buffer, int length, string context = null)
     {
-        if (length < (NumberOfCharsToRead + 40) * m_EngineReference.CharSize)
+        if (length < (NumberOfCharsToRead + ProtocolSizes.HeaderSize) * m_EngineReference.CharSize)
         {
             m_EngineReference.ErrorCount++;
             m_EngineReference.LastFatalError = ProtocolError.IncompletePackageDetected;
@@ -49,7 +49,7 @@ public class LoginState : ProtocolStateBase, IProtocolState
     {
         try
         {
-            m_Login.Action = (LoginAction)(int)m_EngineReference.Encoding.GetChars(buffer, 40 * m_EngineReference.CharSize, m_EngineReference.CharSize)[0];
+            m_Login.Action = (LoginAction)m_EngineReference.Encoding.GetChars(buffer, 40 * m_EngineReference.CharSize, m_EngineReference.CharSize)[0];
         }
         catch (Exception ex)
         {
