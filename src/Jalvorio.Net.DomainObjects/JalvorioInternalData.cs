@@ -36,7 +36,7 @@ namespace Jalvorio.Net.DomainObjects
         {
             get
             {
-                var bld = (string?)null;
+                string? bld = null;
                 foreach (var ad in m_AddressDetection.ToArray())
                 {
                     if (!(ad.LastDetected.AddSeconds(Timeout) > DateTime.Now)) continue;
@@ -161,7 +161,7 @@ namespace Jalvorio.Net.DomainObjects
         {
             if (string.IsNullOrEmpty(ipAddress)) return false;
 
-            var found = FindIP(ipAddress) ?? null;
+            var found = FindIP(ipAddress);
 
             if (found is null)
             {
