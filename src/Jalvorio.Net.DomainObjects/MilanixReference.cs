@@ -23,7 +23,7 @@ namespace Jalvorio.Net.DomainObjects
             get => m_ReferenceId;
             set
             {
-                if ("0123459RXCVLMK".Contains((char)value))
+                if (ReferenceIds.ValidIDs.Contains((char)value))
                 {
                     m_ReferenceId = value;
                     return;
