@@ -129,7 +129,7 @@ public class Serializer : IMilanixSerializer
         if (context != null && context.SendBuffer != null && !context.CanReceive)
         {
             string exception = $"Context {context.ShortKey}: Send in progress? Send buffer is filled!";
-            s_Logger.Error(string.Format(exception));
+            s_Logger.Error(exception);
         }
     }
 
@@ -748,8 +748,8 @@ public class Serializer : IMilanixSerializer
             }
         }
 
-        int divider = encoding.Equals(Encoding.Unicode) || encoding.Equals(Encoding.BigEndianUnicode) ? 2 : 1;
-        int destinationSize = numberOfChar * divider;
+        int charSize = encoding.Equals(Encoding.Unicode) || encoding.Equals(Encoding.BigEndianUnicode) ? 2 : 1;
+        int destinationSize = numberOfChar * charSize;
         int byteCount = encoding.GetByteCount(data);
 
         // shrink size
