@@ -505,7 +505,7 @@ public class MilanixPortal : IMilanixPortal
             }
 
             var dataRead = context.ProtocolEngine.Decode(context.ReceiveBuffer, bytes);
-            var dataToRead = context.ProtocolEngine.State == EngineState.eData ? dataRead
+            var dataToRead = context.ProtocolEngine.State == EngineState.Blob ? dataRead
                 : dataRead * context.ProtocolEngine.CharSize;
             s_Logger.Trace("{ctx} State {state}, still to read {cnt} bytes", context, context.ProtocolEngine.State,
                 dataToRead);

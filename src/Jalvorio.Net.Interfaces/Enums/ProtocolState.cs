@@ -19,5 +19,4 @@ public enum EngineState
   Error = Failed,
   // raw bytes are read while a blob part is expected (010, 017)
   Blob = ExpectingBlob,
-  eData = ExpectingBlob
 }
