@@ -504,9 +504,9 @@ public class MilanixPortal : IMilanixPortal
                 return null;
             }
 
-            var dataRead = context.ProtocolEngine.Decode(context.ReceiveBuffer, bytes);
-            var dataToRead = context.ProtocolEngine.State == EngineState.Blob ? dataRead
-                : dataRead * context.ProtocolEngine.CharSize;
+            var charsToRead = context.ProtocolEngine.Decode(context.ReceiveBuffer, bytes);
+            var dataToRead = context.ProtocolEngine.State == EngineState.Blob ? charsToRead
+                : charsToRead * context.ProtocolEngine.CharSize;
             s_Logger.Trace("{ctx} State {state}, still to read {cnt} bytes", context, context.ProtocolEngine.State,
                 dataToRead);
 
@@ -775,10 +775,10 @@ public class MilanixPortal : IMilanixPortal
         }
 
         context.PartialBytesReceived += numberOfReceivedBytes;
-        var receivedBytesOfRequest = context.ProtocolEngine.NumberOfBytesToRead;
-        var remainingBytesOfRequest = receivedBytesOfRequest - context.PartialBytesReceived;
+        var bytesOfRequest = context.ProtocolEngine.NumberOfBytesToRead;
+        var remainingBytesOfRequest = bytesOfRequest - context.PartialBytesReceived;
         s_Logger.Debug("{ctx} ReceiveIncomplete: Partial receive {numberOfReceivedBytes} of {recBytesOfReq}, remaining {remainRec}", context,
-            numberOfReceivedBytes, receivedBytesOfRequest, remainingBytesOfRequest);
+            numberOfReceivedBytes, bytesOfRequest, remainingBytesOfRequest);
         return context;
     }
 
@@ -1022,10 +1022,10 @@ public class MilanixPortal : IMilanixPortal
     {
         string convctx = context.ToString()!;
 
-        var l = asaObject as IMilanixLogin;
-        if (l != null)
+        var login = asaObject as IMilanixLogin;
+        if (login != null)
         {
-            s_Logger.Trace($"{convctx} {nameof(UpdateContext)}: {asaObject}, Action {l.Action}");
+            s_Logger.Trace($"{convctx} {nameof(UpdateContext)}: {asaObject}, Action {login.Action}");
         }
         else
         {
