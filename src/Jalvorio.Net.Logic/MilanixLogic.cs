@@ -91,9 +91,8 @@ namespace Jalvorio.Net.Logic
 
         #region private methods  
       
-        private bool Handle( object o )
+        private bool Handle( IMilanixBase telegram )
         {
-            var telegram = (IMilanixBase) o;
             var handled = true;
 
             var handler = DataEngine.CanHandle( telegram );
