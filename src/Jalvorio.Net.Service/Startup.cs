@@ -161,8 +161,8 @@ public class Startup
         services.AddSingleton<IInvalidDIdHandler>(sp => sp.GetRequiredService<IRuntimeInfo>());
         services.AddSingleton<IServiceInfrastructure, ServiceInfrastructure>();
         services.AddSingleton<IInfrastructure>(sp => sp.GetRequiredService<IServiceInfrastructure>());
-        services.AddSingleton<IInputQueue<IMilanixBase>, InputQueue2<IMilanixBase>>();
-        services.AddSingleton<IReadyQueue<IMilanixBase>, InputQueue2<IMilanixBase>>();
+        services.AddSingleton<IInputQueue<IMilanixBase>, InputQueue<IMilanixBase>>();
+        services.AddSingleton<IReadyQueue<IMilanixBase>, InputQueue<IMilanixBase>>();
         services.AddSingleton<IDatabaseAdapter, TurboDBAdapter.TurboDBAdapter>();
         services.AddSingleton<IBroadcastAdapter, BroadcastSender>();
         services.AddSingleton<IDataEngine, DataEngine>();

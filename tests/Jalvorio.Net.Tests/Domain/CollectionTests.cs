@@ -87,7 +87,7 @@ public class CollectionTests
     [Fact]
     public async Task DequeueWaitingOnAnEmptyQueueReturnsDefaultWhenTheQueueIsClosed()
     {
-        var queue = new InputQueue2<string>();
+        var queue = new InputQueue<string>();
         var waiting = Task.Run(queue.Dequeue);
         await Task.Delay(200);
 

@@ -50,8 +50,8 @@ public sealed class PortalFixture : IDisposable
         IdNumberCreator.ResetForTests();
         var engine = new DataEngine(infrastructure, adapter, Database, new RunTimeInfo());
 
-        var input = new InputQueue2<IMilanixBase>();
-        var ready = new InputQueue2<IMilanixBase>();
+        var input = new InputQueue<IMilanixBase>();
+        var ready = new InputQueue<IMilanixBase>();
         m_Logic = new MilanixLogic(TestDouble.Of<IBroadcastLogic>(), settings, input, ready, Contexts, Database, engine) { Enabled = true };
         m_Portal = new MilanixPortal.MilanixPortal(transferFactory, domainFactory, new ProtocolEngineFactory(), license,
             input, ready, adapter, Contexts, new NetworkInfo.NetworkInfo(), settings) { Enabled = true };

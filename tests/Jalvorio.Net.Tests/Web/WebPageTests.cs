@@ -52,7 +52,7 @@ public class WebPageTests : IDisposable
         m_Context.Services.AddSingleton<IJalvorioInfo>(m_Info);
         m_Context.Services.AddSingleton(m_License);
         m_Context.Services.AddSingleton<IEventAggregator>(m_Events);
-        m_Context.Services.AddSingleton<IUtilisationMonitor>(new UtilisationMonitor(new InputQueue2<IMilanixBase>(), m_Events, NullLogger<UtilisationMonitor>.Instance));
+        m_Context.Services.AddSingleton<IUtilisationMonitor>(new UtilisationMonitor(new InputQueue<IMilanixBase>(), m_Events, NullLogger<UtilisationMonitor>.Instance));
         m_Context.Services.AddSingleton<CommonLocalizationService>();
         m_Context.Services.AddScoped<IGeolocationService, GeolocationService>();
     }

@@ -4,7 +4,7 @@ using Jalvorio.Net.Interfaces.Logic;
 
 namespace Jalvorio.Net.InputQueue;
 
-public class InputQueue2<T> : IInputQueue<T>, IReadyQueue<T>
+public class InputQueue<T> : IInputQueue<T>, IReadyQueue<T>
 {
     private readonly BlockingCollection<T> m_BlockingCollection = [];
 
