@@ -9,7 +9,7 @@ public enum DatabaseSchema
     Uireq = 1,
     Version3 = 3,
 
-    // the steps 014 runs on the way to Version3: the Data columns and the header clean-up
+    // the steps the TurboDB adapters run on the way to Version3: the Data columns and the header clean-up
     Database = Version3,
     Version4_0 = Version3,
     VersionHighRepository4_2 = Version3

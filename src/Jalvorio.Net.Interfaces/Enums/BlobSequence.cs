@@ -8,6 +8,6 @@ public enum BlobSequence
     More = 'M',
     Last = 'L',
 
-    // ends the assembly in 017
+    // ends the assembly in MilanixPortal
     End = Last
 }

@@ -5,10 +5,10 @@ namespace Jalvorio.Net.Interfaces.Enums;
 /// </summary>
 public enum DataType
 {
-    // text; old text rows are converted to 'D' (014/TurboDBDataAdapter.UpdateData)
+    // text; old text rows are converted to 'D' (TurboDBDataAdapter.UpdateData)
     Data = 'D',
 
-    // blob sent in parts; old blob rows are converted to 'F' (014/TurboDBDataAdapter.UpgradeSchema)
+    // blob sent in parts; old blob rows are converted to 'F' (TurboDBDataAdapter.UpgradeSchema)
     Blob = 'F',
 
     Text = Data,

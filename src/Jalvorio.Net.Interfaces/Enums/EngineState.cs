@@ -17,7 +17,7 @@ public enum EngineState
   ExpectingBlob,
 
   Error = Failed,
-  // raw bytes are read while a blob part is expected (010, 017)
+  // raw bytes are read while a blob part is expected (ProtocolEngine, MilanixPortal)
   Blob = ExpectingBlob,
   eData = ExpectingBlob
 }

@@ -12,16 +12,16 @@ public enum HeaderId
     Message = 'E',
     Blob = 'B',
 
-    // login telegram: tested by HandleConfigQuery, written for the dummy logout (017)
+    // login telegram: tested by HandleConfigQuery, written for the dummy logout (MilanixPortal)
     Query = Login,
     ClientData = Login,
 
-    // data telegram: decoded by ReferenceState, built from DB rows, handled by HandleSend, direct addressing (017)
+    // data telegram: decoded by ReferenceState, built from DB rows, handled by HandleSend, direct addressing (MilanixPortal)
     Reference = Data,
     DataMessage = Data,
     Milanix = Data,
     Broadcast = Data,
 
-    // blob part (015/MilanixBlob)
+    // blob part (MilanixBlob)
     BlockStream = Blob
 }

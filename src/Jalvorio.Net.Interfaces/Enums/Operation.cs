@@ -21,7 +21,7 @@ public enum Operation
     // Change: the only one left beside Update in DatabaseLogic's switch
     Change = Entry,
 
-    // Error: marks the last row of a query answer (014), like a single Entry answer
+    // Error: marks the last row of a query answer (TurboDBDataAdapter), like a single Entry answer
     Error = Entry,
 
     // config answer to a login query: the data path copies the query's operation

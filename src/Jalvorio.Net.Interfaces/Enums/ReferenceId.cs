@@ -20,7 +20,7 @@ public enum ReferenceId
     Big_M = 'M',
     Big_K = 'K',
 
-    // reference fields, by the columns 014 queries
+    // reference fields, by the columns TurboDBDataAdapter queries
     Kba = One,
     KbaNumber = One,
     CustomerNumber = Two,
@@ -55,7 +55,7 @@ public enum ReferenceId
     SignatureKeyKommandieTrigger = Big_X,
     DId = Big_X,
 
-    // another reference set (021/DatabaseLogic) with no char in ValidIDs: never decoded
+    // another reference set (DatabaseLogic) with no char in ValidIDs: never decoded
     Remark = 0x100,
     Rfc1867,
     OperatingHours,

@@ -6,12 +6,12 @@ public enum Role
   Backup,
   MobilePassive,
   Unknown,
-  // a mobile instance as seen by the broadcast logic (007)
+  // a mobile instance as seen by the broadcast logic
   Mobile_Off,
-  // another instance timed out with an unknown role (015)
+  // another instance timed out with an unknown role (JalvorioInternalData)
   Inactive,
 
-  // "+Stationary": always active when licensed (007)
+  // "+Stationary": always active when licensed (BroadcastLogic)
   NotAssigned = AlwaysActive,
   Master = AlwaysActive,
   Mobile_Passive = MobilePassive,

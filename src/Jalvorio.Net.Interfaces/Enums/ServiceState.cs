@@ -10,12 +10,12 @@ public enum ServiceState
     Online,
     Queued,
 
-    // connected, login not handled yet, or closed with its logout pending (017)
+    // connected, login not handled yet, or closed with its logout pending (MilanixPortal)
     NormalLife,
     ShuttingDown,
     Error,
 
-    // not connected: initial state, never logged in (017), logged out
+    // not connected: initial state, never logged in (MilanixPortal), logged out
     Undefined = Offline,
     Inactive = Offline,
     Disconnected = Offline,
