@@ -80,23 +80,23 @@ public class PlatformLinux : ISystemPlatform
         {
             try
             {
-                string s = "+%Y%m%d -s \"" + date.ToString("yyyyMMdd") + "\"";
-                string t = "+%T -s \"" + date.ToString("HH:mm:ss") + "\"";
+                string dateArgs = "+%Y%m%d -s \"" + date.ToString("yyyyMMdd") + "\"";
+                string timeArgs = "+%T -s \"" + date.ToString("HH:mm:ss") + "\"";
 
-                s_Logger.Debug("PlatformLinux.SetDate: " + s);
+                s_Logger.Debug("PlatformLinux.SetDate: " + dateArgs);
                 using var p1 = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "date", ArgumentList = { "+%Y%m%d", "-s", date.ToString("yyyyMMdd") } });
                 if (p1 != null)
                 {
                     bool r = p1.WaitForExit(2000);
-                    s_Logger.Debug($"PlatformLinux.SetDate: {s} result={r}");
+                    s_Logger.Debug($"PlatformLinux.SetDate: {dateArgs} result={r}");
                 }
 
-                s_Logger.Debug("PlatformLinux.SetDate: " + t);
+                s_Logger.Debug("PlatformLinux.SetDate: " + timeArgs);
                 using var p2 = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "date", ArgumentList = { "+%T", "-s", date.ToString("HH:mm:ss") } });
                 if (p2 != null)
                 {
                     bool r = p2.WaitForExit(2000);
-                    s_Logger.Debug($"PlatformLinux.SetDate: {t} result={r}");
+                    s_Logger.Debug($"PlatformLinux.SetDate: {timeArgs} result={r}");
                 }
 
                 return true;
