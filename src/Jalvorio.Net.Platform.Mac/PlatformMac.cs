@@ -40,9 +40,9 @@ namespace Jalvorio.Net.Platform
         public string GetFriendlyOsName()
         {
             var parser = new SwVersionParser();
-            var osType = parser.GetVersion();
-            s_Logger.Debug("PlatformMac.GetFriendlyOsName: " + osType);
-            return osType;
+            var friendlyName = parser.GetVersion();
+            s_Logger.Debug("PlatformMac.GetFriendlyOsName: " + friendlyName);
+            return friendlyName;
         }
 
         /// <summary>

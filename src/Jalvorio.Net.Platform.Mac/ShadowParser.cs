@@ -2,9 +2,9 @@ namespace Jalvorio.Net.Platform;
 
 public class ShadowParser
 {
-    public ShadowParser(string sline)
+    public ShadowParser(string shadowLine)
     {
-        var slice = sline.Split(':');
+        var slice = shadowLine.Split(':');
         if (slice.Length >= 2)
         {
             UserName = slice[0];
