@@ -250,7 +250,7 @@ namespace Jalvorio.Net.Platform
             }
             catch (Exception ex)
             {
-                PlatformWindows.s_Logger.Error($"{ex}");
+                s_Logger.Error($"{ex}");
             }
             return "";
         }
@@ -400,7 +400,7 @@ namespace Jalvorio.Net.Platform
         /// <summary>
         /// Return directory with where to find database
         /// </summary>
-        public string EmptyDataBasePath => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + $"db" + Path.DirectorySeparatorChar;
+        public string EmptyDataBasePath => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "db" + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Get logger base directory
