@@ -30,9 +30,9 @@ public class PlatformSynology : ISystemPlatform
     {
         get
         {
-            var elements = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            var assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            return elements + Path.DirectorySeparatorChar + "db" + Path.DirectorySeparatorChar;
+            return assemblyDir + Path.DirectorySeparatorChar + "db" + Path.DirectorySeparatorChar;
         }
     }
 

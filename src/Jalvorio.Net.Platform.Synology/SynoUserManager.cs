@@ -42,7 +42,6 @@ public class SynoUserManager
 
     public async Task<LoginResult> ValidateUserAsync(string user, string pwd, string oneTimeCode)
     {
-        LoginResult result;
         var synologyClient = new SynologyClient("http://localhost:5000");
 
         if (!m_Users.ContainsKey(user))
@@ -57,8 +56,7 @@ public class SynoUserManager
             await synologyClient.LoginAsync(user, pwd, oneTimeCode);
 
             s_Logger.Info("account {user} is valid", user);
-            result = LoginResult.Ok;
-            return result;
+            return LoginResult.Ok;
         }
         catch (SynologyApiException ue)
         {
@@ -76,9 +74,8 @@ public class SynoUserManager
         }
 
         s_Logger.Info("account " + user + " is not valid");
-        result = LoginResult.Fail;
 
-        return result;
+        return LoginResult.Fail;
     }
 
 

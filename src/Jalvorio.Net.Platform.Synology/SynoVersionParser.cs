@@ -36,10 +36,10 @@ public class SynoVersionParser
         {
             if (version.ContainsKey(ProductVersionTag))
             {
-                return $"{version[ProductVersionTag]}-{version[BuildNumberTag]} Update {version[ReleaseNumberTag]}";
+                return $"{version[ProductVersionTag]}-{version[BuildNumberTag]} Update {version[SmallFixNumberTag]}";
             }
 
-            return $"{version[MajorVersionTag]}.{version[MinorVersionTag]}-{version[BuildNumberTag]} Update {version[ReleaseNumberTag]}";
+            return $"{version[MajorVersionTag]}.{version[MinorVersionTag]}-{version[BuildNumberTag]} Update {version[SmallFixNumberTag]}";
         }
         catch (Exception ex)
         {
@@ -54,8 +54,7 @@ public class SynoVersionParser
         try
         {
             // major version 6 or 7
-            int majorNr = int.Parse(vers[MajorVersionTag]);
-            return majorNr;
+            return int.Parse(vers[MajorVersionTag]);
         }
         catch (Exception ex)
         {
@@ -82,7 +81,7 @@ public class SynoVersionParser
 
     private const string ProductVersionTag = "productversion";
 
-    private const string ReleaseNumberTag = "smallfixnumber";
+    private const string SmallFixNumberTag = "smallfixnumber";
 
     private const string SynoVersionFile = "/etc/VERSION";
 
