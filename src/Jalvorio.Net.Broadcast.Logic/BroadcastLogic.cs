@@ -122,14 +122,14 @@ public class BroadcastLogic : IBroadcastLogic
 
                 bool isLocalIp = m_NetworkInfo.IsLocalIP(e.SenderEndPoint.Address);
 
-                if (e.Receive.StartsWith($"AWN-JALVORIO"))
+                if (e.Receive.StartsWith("AWN-JALVORIO"))
                 {
                     m_WaitForResponseFromOtherJalvorioTimer?.Stop();
 
                     Interlocked.Exchange(ref m_NoResponseCount, 0);
                     HandleResponseFromActiveJalvorio(e.Receive, e.SenderEndPoint);
                 }
-                else if (e.Receive.StartsWith($"AWN-REQUEST"))
+                else if (e.Receive.StartsWith("AWN-REQUEST"))
                 {
                     if (!BePassive)
                     {
@@ -183,15 +183,13 @@ public class BroadcastLogic : IBroadcastLogic
 
     private void AddOtherJalvorio(bool isActive, string guid, Role role, string ip, string version, bool isProxy, string proxyIp)
     {
-        Role nmRole = role;
-
         s_Logger.Trace($"+++ adding other Jalvorio {role} {ip} active {isActive}");
 
         string hostname = GetHostname(ip);
         IJalvorioInternalData nmdata = m_DomainFactory.GetJalvorioInternalData(ip, guid, hostname, false);
         nmdata.IsProxy = isProxy;
         nmdata.ProxyIPAddresses = proxyIp;
-        nmdata.Role = nmRole;
+        nmdata.Role = role;
         nmdata.Version = version;
         nmdata.UpdateInfo(ip, isActive);
 
@@ -393,21 +391,21 @@ public class BroadcastLogic : IBroadcastLogic
 
         // Update list
 
-        IJalvorioInternalData? network = null;
+        IJalvorioInternalData? jalvorio = null;
 
         if (!string.IsNullOrEmpty(guid))
         {
-            network = m_OtherNetmans.FindJalvorioByGuid(guid);
+            jalvorio = m_OtherNetmans.FindJalvorioByGuid(guid);
         }
 
-        if (network == null)
+        if (jalvorio == null)
         {
-            network = m_OtherNetmans.FindJalvorioByAddress(ipAddress);
+            jalvorio = m_OtherNetmans.FindJalvorioByAddress(ipAddress);
         }
 
-        if (network != null)
+        if (jalvorio != null)
         {
-            bool updated = UpdateJalvorio(network, false, guid, Role.Mobile_Off, ipAddress, version);
+            bool updated = UpdateJalvorio(jalvorio, false, guid, Role.Mobile_Off, ipAddress, version);
 
             if (updated)
             {
@@ -434,7 +432,7 @@ public class BroadcastLogic : IBroadcastLogic
         if (ip != null && splitted.Length >=3 && splitted[0] == "AWN-JALVORIO")
         {
             Role role = Role.NotAssigned;
-            var proxyEndpoint = (IPEndPoint?)null;
+            IPEndPoint? proxyEndpoint = null;
 
             // Version
             if (splitted[1] == "V")
