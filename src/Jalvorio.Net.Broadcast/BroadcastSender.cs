@@ -89,17 +89,17 @@ namespace Jalvorio.Net.Broadcast
                 throw new ArgumentNullException(nameof(m_Broadcasters), "BroadcastSender: no local Interfaces");
             }
 
-            Broadcaster[] Broadcasters;
+            Broadcaster[] broadcasters;
             lock (m_LockObject)
-                Broadcasters = m_Broadcasters.ToArray();
-            if (Broadcasters.Length == 0)
+                broadcasters = m_Broadcasters.ToArray();
+            if (broadcasters.Length == 0)
             {
                 s_Logger.Warn("BroadcastSender.SendbroadcastRequest: m_Broadcasters are empty!");
             }
 
             m_Request = UpdateRequest();
             string info = Encoding.ASCII.GetString(m_Request);
-            foreach (Broadcaster broadcaster in Broadcasters)
+            foreach (Broadcaster broadcaster in broadcasters)
             {
                 try
                 {
@@ -413,20 +413,20 @@ namespace Jalvorio.Net.Broadcast
 
         private void RemoveInterface(Broadcaster broadcaster)
         {
-            EndPoint lip = null;
+            EndPoint localEndPoint = null;
             try
             {
-                lip = broadcaster.LocalEndPoint;
+                localEndPoint = broadcaster.LocalEndPoint;
 
                 lock (m_LockObject)
                 {
                     if (m_Broadcasters.Remove(broadcaster))
                     {
-                        s_Logger.Warn($"BroadcastSender.RemoveInterface: {lip}");
+                        s_Logger.Warn($"BroadcastSender.RemoveInterface: {localEndPoint}");
                     }
                     else
                     {
-                        s_Logger.Warn($"BroadcastSender.RemoveInterface: Interface {lip} already removed");
+                        s_Logger.Warn($"BroadcastSender.RemoveInterface: Interface {localEndPoint} already removed");
                     }
                 }
 
@@ -434,7 +434,7 @@ namespace Jalvorio.Net.Broadcast
             }
             catch (Exception iex)
             {
-                s_Logger.Error($"BroadcastSender.RemoveInterface: Error during remove of {(lip == null ? "unknown" : lip.ToString())}: {iex}");
+                s_Logger.Error($"BroadcastSender.RemoveInterface: Error during remove of {(localEndPoint == null ? "unknown" : localEndPoint.ToString())}: {iex}");
             }
         }
 
@@ -457,12 +457,12 @@ namespace Jalvorio.Net.Broadcast
             lock (m_LockObject)
                 UpdateLists();
 
-            Broadcaster[] Broadcasters = m_Broadcasters.ToArray();
-            if (Broadcasters.Length == 0)
+            Broadcaster[] broadcasters = m_Broadcasters.ToArray();
+            if (broadcasters.Length == 0)
             {
                 s_Logger.Warn("BroadcastSender.RestartAllReceivers: Broadcasters are empty!");
             }
-            foreach (Broadcaster broadcaster in Broadcasters)
+            foreach (Broadcaster broadcaster in broadcasters)
             {
                 if (!broadcaster.WaitingForReceive)
                 {

@@ -46,10 +46,10 @@ namespace Jalvorio.Net.Broadcast
         {
             if (Socket != null)
             {
-                Socket asocket = Socket;
+                Socket socket = Socket;
                 Socket = null;
-                asocket.Close();
-                asocket.Dispose();
+                socket.Close();
+                socket.Dispose();
             }
         }
     }
