@@ -4,8 +4,8 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Jalvorio.Net.Interfaces.Enums;
 using NLog;
-using Synology.Api.Client;
-using Synology.Api.Client.Exceptions;
+using SynologyClient = Synology.Api.Client.SynologyClient;
+using SynologyException = Synology.Api.Client.Exceptions.SynologyApiException;
 
 namespace Jalvorio.Net.Platform
 {
@@ -77,7 +77,7 @@ namespace Jalvorio.Net.Platform
                     user+" is valid");
                 return LoginResult.Success;
             }
-            catch(SynologyApiException sue)
+            catch(SynologyException sue)
             {
                 UserManager.s_Logger.Error("UnexpectedResponseStatusException: {statuscode}, {ue}",
                     sue.ErrorCode,sue.Message);
