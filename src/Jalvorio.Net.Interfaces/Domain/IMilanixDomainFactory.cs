@@ -18,7 +18,7 @@ public interface IMilanixDomainFactory
 
     IMilanixHeader GetHeader();
 
-    IJalvorioInternalData GetJalvorioInternalData(string? ipAddresses, string? guid, string hostName, bool ourInstance);
+    IJalvorioInternalData GetJalvorioInternalData(string? ipAddress, string? guid, string hostName, bool ourInstance);
 
     IMilanixLogin GetLogin();
 
