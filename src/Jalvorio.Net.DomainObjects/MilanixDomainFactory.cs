@@ -98,9 +98,9 @@ namespace Jalvorio.Net.DomainObjects
             return new MilanixReady(header);
         }
 
-        public IJalvorioInternalData GetJalvorioInternalData(string? ipAddresses, string? guid, string hostName, bool ourInstance)
+        public IJalvorioInternalData GetJalvorioInternalData(string? ipAddress, string? guid, string hostName, bool ourInstance)
         {
-            return new JalvorioInternalData(ipAddresses, guid, hostName, ourInstance);
+            return new JalvorioInternalData(ipAddress, guid, hostName, ourInstance);
         }
 
         private static void AddError(int number, IMilanixMessage message, string param)
