@@ -36,16 +36,16 @@ namespace Jalvorio.Net.DomainObjects
         {
             get
             {
-                string? bld = null;
+                string? addresses = null;
                 foreach (var ad in m_AddressDetection.ToArray())
                 {
                     if (!(ad.LastDetected.AddSeconds(Timeout) > DateTime.Now)) continue;
 
-                    if (bld is null) bld = ad.IPAddress;
-                    else bld = bld + ", " + ad.IPAddress;
+                    if (addresses is null) addresses = ad.IPAddress;
+                    else addresses = addresses + ", " + ad.IPAddress;
                 }
 
-                return bld ?? string.Empty;
+                return addresses ?? string.Empty;
             }
             set
             {
