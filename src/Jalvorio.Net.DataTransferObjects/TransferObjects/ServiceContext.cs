@@ -124,22 +124,22 @@ internal class ServiceContext : ServiceTransferObject, IServiceContext
     {
         try
         {
-            string k = Key ?? "<unknown>";
+            string key = Key ?? "<unknown>";
             string result;
             if (Socket == null)
             {
-                result = $"\"{k}\" [ null, {State,-8}, {(CanReceive ? "Ready," : "Not ready,"),-10} {RunningReceive:D5}]";
+                result = $"\"{key}\" [ null, {State,-8}, {(CanReceive ? "Ready," : "Not ready,"),-10} {RunningReceive:D5}]";
             }
             else
             {
-                result = $"\"{k}\" [{Socket.Handle:D5}, {State,8}, {(CanReceive ? "Ready," : "Not ready,"),-10} {RunningReceive:D5}]";
+                result = $"\"{key}\" [{Socket.Handle:D5}, {State,8}, {(CanReceive ? "Ready," : "Not ready,"),-10} {RunningReceive:D5}]";
             }
             return result;
         }
         catch (Exception ex)
         {
-            string k = ShortKey ?? "<unknown>";
-            return $"[{k} with exception {ex.Message}]";
+            string key = ShortKey ?? "<unknown>";
+            return $"[{key} with exception {ex.Message}]";
         }
     }
 }
