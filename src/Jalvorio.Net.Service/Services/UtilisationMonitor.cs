@@ -115,14 +115,14 @@ public sealed class UtilisationMonitor : BackgroundService, IUtilisationMonitor
 
     private void Prefill()
     {
-        DateTime t = DateTime.Now;
+        DateTime now = DateTime.Now;
 
         using (m_Lock.EnterScope())
         {
             m_History.Clear();
             for (int i = WindowSize - 1; i >= 0; i--)
             {
-                m_History.Add(new DataItem(t.AddSeconds(-s_SampleInterval.TotalSeconds * i), 0, 0, 0));
+                m_History.Add(new DataItem(now.AddSeconds(-s_SampleInterval.TotalSeconds * i), 0, 0, 0));
             }
         }
     }

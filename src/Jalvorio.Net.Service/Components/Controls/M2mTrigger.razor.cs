@@ -52,7 +52,7 @@ public class M2mTrigger : ComponentBase
 
         for (int c = 0; c < LocationTrigger.Triggers.Count; c++)
         {
-            int ind = c;
+            int index = c;
 
             builder.OpenElement(17, "div");
             builder.AddAttribute(18, "class", "row p-1 align-items-center");
@@ -61,24 +61,24 @@ public class M2mTrigger : ComponentBase
             builder.AddAttribute(20, "class", "col-sm-5 text-end");
             builder.OpenElement(21, "label");
             builder.AddAttribute(22, "class", "col-form-label");
-            builder.AddContent(23, Localizer.Get("TriggerName" + LocationTrigger.Triggers[ind].PascalCaseName));
+            builder.AddContent(23, Localizer.Get("TriggerName" + LocationTrigger.Triggers[index].PascalCaseName));
             builder.CloseElement();
             builder.CloseElement();
 
             builder.OpenElement(24, "div");
             builder.AddAttribute(25, "class", "col-sm-3");
             AddNumeric(builder, 26, MinCycles, MaxCycles,
-                LocationTrigger.Triggers[ind].Cycles,
-                value => LocationTrigger!.Triggers[ind].Cycles = value,
-                () => LocationTrigger!.Triggers[ind].Cycles);
+                LocationTrigger.Triggers[index].Cycles,
+                value => LocationTrigger!.Triggers[index].Cycles = value,
+                () => LocationTrigger!.Triggers[index].Cycles);
             builder.CloseElement();
 
             builder.OpenElement(27, "div");
             builder.AddAttribute(28, "class", "col-sm-3");
             AddNumeric(builder, 29, MinPeriod, MaxPeriod,
-                LocationTrigger.Triggers[ind].Period,
-                value => LocationTrigger!.Triggers[ind].Period = value,
-                () => LocationTrigger!.Triggers[ind].Period);
+                LocationTrigger.Triggers[index].Period,
+                value => LocationTrigger!.Triggers[index].Period = value,
+                () => LocationTrigger!.Triggers[index].Period);
             builder.CloseElement();
 
             builder.AddMarkupContent(30, "<div class=\"col-sm-1\" align=\"right\"></div>");
