@@ -104,8 +104,8 @@ public class M2mTrigger : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenComponent<RadzenNumeric<TValue>>(0);
-        builder.AddComponentParameter(1, "Min", (decimal?)min);
-        builder.AddComponentParameter(2, "Max", (decimal?)max);
+        builder.AddComponentParameter(1, "Min", min);
+        builder.AddComponentParameter(2, "Max", max);
         builder.AddAttribute(3, "class", "form-control");
         builder.AddComponentParameter(4, "Value", value);
         builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<TValue>(this, setValue));

@@ -165,8 +165,8 @@ public class SettingsFunctional : ComponentBase
     {
         builder.OpenComponent<RadzenNumeric<TValue>>(0);
         builder.AddAttribute(1, "class", "form-control");
-        builder.AddComponentParameter(2, "Min", (decimal?)min);
-        builder.AddComponentParameter(3, "Max", (decimal?)max);
+        builder.AddComponentParameter(2, "Min", min);
+        builder.AddComponentParameter(3, "Max", max);
         builder.AddComponentParameter(4, "Value", value);
         builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<TValue>(this, setValue));
         builder.AddComponentParameter(6, "ValueExpression", valueExpression);
