@@ -256,10 +256,10 @@ namespace Jalvorio.Net.MilanixAdapter
 
         private void HandleException(Exception e, IServiceContext context, string info)
         {
-            var s = e as SocketException;
-            if (s != null)
+            var socketException = e as SocketException;
+            if (socketException != null)
             {
-                var socketError = s.SocketErrorCode;
+                var socketError = socketException.SocketErrorCode;
                 if (context != null)
                 {
                     m_Logger.Debug($"{info}: Socket error {socketError} for {context} ({context.IdOfLastRecordSent})");
