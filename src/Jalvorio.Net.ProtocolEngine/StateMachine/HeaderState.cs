@@ -178,10 +178,10 @@ public class HeaderState : ProtocolStateBase, IProtocolState
         return clientCharSize;
     }
 
-    private int SetNextState(HeaderId hId)
+    private int SetNextState(HeaderId headerId)
     {
         int result;
-        switch (hId)
+        switch (headerId)
         {
             case HeaderId.Login:
                 result = ChangeState(m_EngineReference.LoginState);
