@@ -548,12 +548,12 @@ public class MilanixPortal : IMilanixPortal
 
     private IServiceContext? ReceivedData(IServiceContext context, int received, SocketError error)
     {
-        Socket? skt = context.Socket;
+        Socket? socket = context.Socket;
         IServiceContext newContext = context;
 
         // loop to receive sufficient bytes
 
-        if (skt != null && context.ProtocolEngine != null)
+        if (socket != null && context.ProtocolEngine != null)
         {
             try
             {
@@ -579,7 +579,7 @@ public class MilanixPortal : IMilanixPortal
             }
             catch (Exception e)
             {
-                ReceiveExceptionHandler(skt, context, e, nameof(ReceivedData));
+                ReceiveExceptionHandler(socket, context, e, nameof(ReceivedData));
             }
         }
         else
@@ -631,9 +631,9 @@ public class MilanixPortal : IMilanixPortal
         var usingContext = receivedObject.Context!;
 
         // Blob transmission gives back null, if blob is still in transmission
-        IMilanixBase? r = ProcessBlobs(receivedObject, receivedObject.Context!);
+        IMilanixBase? processedObject = ProcessBlobs(receivedObject, receivedObject.Context!);
 
-        if (r != null)
+        if (processedObject != null)
         {
             // Optimization: Do a direct transfer if we're in blob-send-mode, this bypasses all
             // queueing in the server to have long blobs sent fast
@@ -649,13 +649,13 @@ public class MilanixPortal : IMilanixPortal
             else if (receivedObject is IMilanixReady && m_InputQueue.Count > 2 && usingContext.State != ServiceState.NormalLife)
             {
                 // optimization to put ready signal to front of line, then the next thread can handle it fast
-                m_ReadyQueue.Enqueue(r);
-                s_Logger.Debug("{ctx} {com}, added to readyQueue [{cnt}]", context, r, m_ReadyQueue.Count);
+                m_ReadyQueue.Enqueue(processedObject);
+                s_Logger.Debug("{ctx} {com}, added to readyQueue [{cnt}]", context, processedObject, m_ReadyQueue.Count);
             }
             else
             {
-                m_InputQueue.Enqueue(r);
-                s_Logger.Debug("{ctx} {com}, added to inputQueue [{cnt}]", context, r, m_InputQueue.Count);
+                m_InputQueue.Enqueue(processedObject);
+                s_Logger.Debug("{ctx} {com}, added to inputQueue [{cnt}]", context, processedObject, m_InputQueue.Count);
             }
         }
 
@@ -902,10 +902,10 @@ public class MilanixPortal : IMilanixPortal
                     try
                     {
                         // Get the listening socket object
-                        Socket? soc = iar.AsyncState as Socket;
-                        if (soc != null)
+                        Socket? listener = iar.AsyncState as Socket;
+                        if (listener != null)
                         {
-                            var accepted = soc.EndAccept(iar);
+                            var accepted = listener.EndAccept(iar);
                             SocketAccepted(accepted);
                         }
                         else if (m_Enabled)
