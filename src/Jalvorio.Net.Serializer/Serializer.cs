@@ -128,8 +128,7 @@ public class Serializer : IMilanixSerializer
 
         if (context != null && context.SendBuffer != null && !context.CanReceive)
         {
-            string exception = $"Context {context.ShortKey}: Send in progress? Send buffer is filled!";
-            s_Logger.Error(exception);
+            s_Logger.Error($"Context {context.ShortKey}: Send in progress? Send buffer is filled!");
         }
     }
 
