@@ -164,17 +164,17 @@ namespace Jalvorio.Net.Logic
                         RunCleanup();
 
                     IMilanixBase item;
-                    var count = m_ReadyQueue.Count;
-                    var input = m_InputQueue.Count;
+                    var readyCount = m_ReadyQueue.Count;
+                    var inputCount = m_InputQueue.Count;
 
-                    if( count > 0 )
+                    if( readyCount > 0 )
                     {
                         item = m_ReadyQueue.Dequeue();
 
                         if( item != null )
                         {
-                            count = m_ReadyQueue.Count;
-                            m_Logger.Debug( $"{item.Context} {item}, dequeued from readyQueue [{count}]" );
+                            readyCount = m_ReadyQueue.Count;
+                            m_Logger.Debug( $"{item.Context} {item}, dequeued from readyQueue [{readyCount}]" );
                         }
                     }
                     else
@@ -182,8 +182,8 @@ namespace Jalvorio.Net.Logic
                         item = m_InputQueue.Dequeue();
                         if( item != null )
                         {
-                            input = m_InputQueue.Count;
-                            m_Logger.Debug( $"{item.Context} {item}, dequeued from inputQueue [{input}]" );
+                            inputCount = m_InputQueue.Count;
+                            m_Logger.Debug( $"{item.Context} {item}, dequeued from inputQueue [{inputCount}]" );
                         }
                     }
 
@@ -191,14 +191,14 @@ namespace Jalvorio.Net.Logic
                     {
                         if( !Handle( item ) )
                         {
-                            Thread.Sleep( input == 0 ? 25 : 0 );
+                            Thread.Sleep( inputCount == 0 ? 25 : 0 );
                             m_InputQueue.Enqueue( item );
-                            input = m_InputQueue.Count;
-                            m_Logger.Debug( $"{item.Context} {item}, pushed back, waiting {count}/{input}!" );
+                            inputCount = m_InputQueue.Count;
+                            m_Logger.Debug( $"{item.Context} {item}, pushed back, waiting {readyCount}/{inputCount}!" );
                         }
                         else
                         {
-                            m_Logger.Trace( $"{item.Context} {item}, handled, waiting {count}/{input}" );
+                            m_Logger.Trace( $"{item.Context} {item}, handled, waiting {readyCount}/{inputCount}" );
                         }
                     }
                     else
