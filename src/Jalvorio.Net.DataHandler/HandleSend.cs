@@ -208,9 +208,9 @@ namespace Jalvorio.Net.DataHandler
             {
                 if (data.BlobData != null || !string.IsNullOrWhiteSpace(data.Data))
                 {
-                    M2MPublicKeyHandler m2mpkh = new M2MPublicKeyHandler(m_Infrastructure);
+                    M2MPublicKeyHandler m2MPublicKeyHandler = new M2MPublicKeyHandler(m_Infrastructure);
                     string publicKeyToSave = data.DataType == DataType.Text ? data.Data : System.Text.Encoding.ASCII.GetString(data.BlobData);
-                    bool publicKeyExists = !string.IsNullOrEmpty(m2mpkh.GetM2MPublicKey(privateKey));
+                    bool publicKeyExists = !string.IsNullOrEmpty(m2MPublicKeyHandler.GetM2MPublicKey(privateKey));
 
                     if (publicKeyExists && isInsert)
                         m_Logger.Error("Wrong operation, key already exists, can't insert.");
@@ -219,7 +219,7 @@ namespace Jalvorio.Net.DataHandler
 
                     if (publicKeyToSave != null)
                     {
-                        bool saved = m2mpkh.SaveM2MPublicKeyIfValid(publicKeyToSave, privateKey);
+                        bool saved = m2MPublicKeyHandler.SaveM2MPublicKeyIfValid(publicKeyToSave, privateKey);
                         if (!saved)
                         {
                             m_Logger.Error("New M2M public key is not valid and has not been saved!");
@@ -285,9 +285,9 @@ namespace Jalvorio.Net.DataHandler
             string privateKey = jalvorioKeyHandler.GetJalvorioPrivateKeyPem();
             if (!string.IsNullOrEmpty(privateKey))
             {
-                M2MPublicKeyHandler m2mpkh = new M2MPublicKeyHandler(m_Infrastructure);
-                string publicKey = m2mpkh.GetM2MPublicKey(privateKey);
-                DateTime pubKeyModified = m2mpkh.GetM2MPublicKeyLastModified();
+                M2MPublicKeyHandler m2MPublicKeyHandler = new M2MPublicKeyHandler(m_Infrastructure);
+                string publicKey = m2MPublicKeyHandler.GetM2MPublicKey(privateKey);
+                DateTime pubKeyModified = m2MPublicKeyHandler.GetM2MPublicKeyLastModified();
                 if (!string.IsNullOrEmpty(publicKey))
                 {
                     data.Header.TimeStamp = pubKeyModified;//Force timeStamp of signature to be of key modified time.
