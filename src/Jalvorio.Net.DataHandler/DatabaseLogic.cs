@@ -88,23 +88,23 @@ namespace Jalvorio.Net.DataHandler
         {
             s_Logger.Trace($"{ready.Context} GetNextHeaderRecord from Ready");
             var header = ready.Header;
-            var qs = QueryService.All;
+            var queryService = QueryService.All;
             if (header.DId.IsCustomerService())
             {
-                qs = QueryService.Customer;
+                queryService = QueryService.Customer;
             }
             else if (header.DId.IsDataStorageService())
             {
-                qs = QueryService.DataStorage;
+                queryService = QueryService.DataStorage;
             }
             else if (header.DId.IsM2MService())
             {
-                qs = QueryService.M2M;
+                queryService = QueryService.M2M;
             }
 
-            var nextHeader = GetNextHeaderId(ready.Context, header, qs);
+            var nextHeader = GetNextHeaderId(ready.Context, header, queryService);
             s_Logger.Debug(
-                $"{ready.Context} GetNextHeaderRecord for {qs} found {nextHeader?.Id ?? 0}/{nextHeader?.DataId ?? 0}, last record sent {ready.Context.IdOfLastRecordSent}");
+                $"{ready.Context} GetNextHeaderRecord for {queryService} found {nextHeader?.Id ?? 0}/{nextHeader?.DataId ?? 0}, last record sent {ready.Context.IdOfLastRecordSent}");
             return nextHeader;
         }
 
@@ -254,9 +254,9 @@ namespace Jalvorio.Net.DataHandler
             return affected;
         }
 
-        private IHeaderTransferObject? GetNextHeaderId(IServiceContext context, IMilanixHeader header, QueryService qs)
+        private IHeaderTransferObject? GetNextHeaderId(IServiceContext context, IMilanixHeader header, QueryService queryService)
         {
-            return m_HeaderAdapter.GetByServiceDLocPrioId(qs, header.DId, header.DLoc, context.DPrio,
+            return m_HeaderAdapter.GetByServiceDLocPrioId(queryService, header.DId, header.DLoc, context.DPrio,
                 context.IdOfLastRecordSent);
         }
 
