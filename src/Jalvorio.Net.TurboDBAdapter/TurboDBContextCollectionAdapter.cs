@@ -30,8 +30,8 @@ public class TurboDBContextCollectionAdapter : IDbContextCollectionAdapter
     public void SaveContextCollection(IContextCollection contexts)
     {
         IDbContextAdapter dbAdapter = m_DatabaseAdapter.GetDatabaseAdapterFactory().GetContextAdapter();
-        ImmutableArray<IServiceContext> dbCtxts = contexts.ToImmutableArray();
-        foreach (IServiceContext context in dbCtxts)
+        ImmutableArray<IServiceContext> allContexts = contexts.ToImmutableArray();
+        foreach (IServiceContext context in allContexts)
         {
             if (!string.IsNullOrEmpty(context.DLoc))
             {

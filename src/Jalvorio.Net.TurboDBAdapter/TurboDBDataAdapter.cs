@@ -288,23 +288,23 @@ public class TurboDBDataAdapter : IDbDataAdapter
     public IEnumerable<IDataTransferObject> RunDataStorageQuery(string did, ReferenceId referenceId,
         string referenceValue, int position, DateTime timestamp)
     {
-        var qs = QueryService.SpecificDid;
+        var queryService = QueryService.SpecificDid;
 
         var dids = "(DId = :DId) AND ";
         if (did.EndsWith("*****"))
         {
             dids = string.Empty;
-            qs = QueryService.GenericDid;
+            queryService = QueryService.GenericDid;
         }
         else if (did.EndsWith("00000"))
         {
             dids = $"(TypeId = '00000') AND ";
-            qs = QueryService.TypeIdDid;
+            queryService = QueryService.TypeIdDid;
         }
         else if (did.Substring(5, 3).Equals("M2M"))
         {
             dids = $"(TypeId like 'M2M%%') AND ";
-            qs = QueryService.M2MDid;
+            queryService = QueryService.M2MDid;
         }
 
         string top = timestamp.Ticks == 1 && referenceId != ReferenceId.OrderNumber || position == -1
@@ -312,7 +312,7 @@ public class TurboDBDataAdapter : IDbDataAdapter
             : string.Empty;
 
         var result = new List<IDataTransferObject>();
-        string queryLike = QueryLikeReferenceTimePos(referenceId, qs, position, timestamp);
+        string queryLike = QueryLikeReferenceTimePos(referenceId, queryService, position, timestamp);
 
         using var connection = new TurboDBConnection(m_DatabaseAdapter.ConnectionString);
         connection.Open();
@@ -599,7 +599,7 @@ public class TurboDBDataAdapter : IDbDataAdapter
         return query;
     }
 
-    private static string QueryLikeReferenceTimePos(ReferenceId referenceId, QueryService qs, int position,
+    private static string QueryLikeReferenceTimePos(ReferenceId referenceId, QueryService queryService, int position,
         DateTime timeStamp)
     {
         string query = QueryLikeReference(referenceId);
@@ -625,7 +625,7 @@ public class TurboDBDataAdapter : IDbDataAdapter
         }
         else if (position == -1)
         {
-            if (qs == QueryService.TypeIdDid)
+            if (queryService == QueryService.TypeIdDid)
             {
                 query += ") ORDER BY TimeStmp DESC";
             }
